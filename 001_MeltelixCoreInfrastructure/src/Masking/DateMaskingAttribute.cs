@@ -1,0 +1,31 @@
+using System;
+
+namespace Meltelix.Core.Infrastructure.Masking
+{
+	public class DateMaskingAttribute : MaskingAttribute
+	{
+		private readonly string _targetProperty;
+
+		public DateMaskingAttribute(string targetProperty = null)
+		{
+			_targetProperty = targetProperty;
+		}
+
+		public override string Mask<T>(T value)
+		{
+			// Null passes the type check and parses to DateTime.MinValue.
+			if (value != null && value.GetType() != typeof(DateTime) && value.GetType() != typeof(DateTime?))
+				throw new NotSupportedException("Value must be DateTime type for date masking");
+
+			// The value goes through a culture-dependent string round trip, and a failed parse
+			// gives DateTime.MinValue.
+			DateTime.TryParse(Convert.ToString(value), out var stringValue);
+			var dtMasked = stringValue.ToShortDateString();
+
+			if (string.IsNullOrWhiteSpace(dtMasked))
+				return dtMasked;
+
+			return Mask(dtMasked, 0);
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Meltelix.Core.Infrastructure.Sorting;
+
+/// <summary>
+/// Implementers expose an integer position used for ordering.
+/// </summary>
+public interface ISortable
+{
+    int SortOrder { get; set; }
+}

@@ -1,0 +1,7 @@
+#nullable enable
+
+namespace Meltelix.Core.Infrastructure.Validators;
+
+public class ValidatorFactory
+{
+}

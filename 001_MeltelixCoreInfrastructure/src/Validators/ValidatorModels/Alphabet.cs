@@ -1,0 +1,11 @@
+#nullable enable
+
+namespace Meltelix.Core.Infrastructure.Validators.ValidatorModels;
+
+/// <summary>
+/// The class name picks the matching validator, and AllowSpace travels with it.
+/// </summary>
+public class Alphabet : ValidatorModel
+{
+    public bool AllowSpace { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Meltelix.Core.Infrastructure.Validators.ValidatorModels;
+
+/// <summary>
+/// Carries no settings; its class name alone selects the validator.
+/// </summary>
+public class Email : ValidatorModel
+{
+}

@@ -1,0 +1,11 @@
+#nullable enable
+
+namespace Meltelix.Core.Infrastructure.Validators.ValidatorModels;
+
+/// <summary>
+/// The class name selects the validator, and Limit is kept as text.
+/// </summary>
+public class Min : ValidatorModel
+{
+    public string Limit { get; set; }
+}
