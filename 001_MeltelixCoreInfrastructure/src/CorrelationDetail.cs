@@ -10,14 +10,14 @@ namespace Meltelix.Core.Infrastructure
             
         }
         /// <summary>
-        /// SessionId is seeded from copyFrom.TenantId, not copyFrom.SessionId. Only a non-blank
+        /// SessionId is copied from copyFrom.SessionId. Only a non-blank
         /// sessionId argument replaces it. A null copyFrom throws NullReferenceException.
         /// </summary>
         public CorrelationDetail(CorrelationDetail copyFrom, string sessionId = null)
         {
             CorrelationId = copyFrom.CorrelationId;
             StepId = copyFrom.StepId;
-            SessionId = copyFrom.TenantId.ToString();
+            SessionId = copyFrom.SessionId;
             SagaId = copyFrom.SagaId;
             RequestedBy = copyFrom.RequestedBy;
             RequestorTenantId = copyFrom.RequestorTenantId;

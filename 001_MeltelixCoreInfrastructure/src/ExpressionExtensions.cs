@@ -25,9 +25,8 @@ namespace Meltelix.Core.Infrastructure
                 return conditionToBeIncluded;
             }
 
-            // Only the first lambda's parameter is declared. Both lambdas must share the same
-            // ParameterExpression, or the second body refers to a parameter outside scope.
-            return Expression.Lambda<Func<T, bool>>(Expression.OrElse(firstCondition.Body, conditionToBeIncluded.Body),
+            // The second lambda is invoked with the first one's parameter, so both share it.
+            return Expression.Lambda<Func<T, bool>>(Expression.OrElse(firstCondition.Body, Expression.Invoke(conditionToBeIncluded, firstCondition.Parameters[0])),
                 firstCondition.Parameters[0]);
         }
 
@@ -47,7 +46,7 @@ namespace Meltelix.Core.Infrastructure
             }
 
             return Expression.Lambda<Func<T, bool>>(
-                Expression.AndAlso(firstCondition.Body, conditionToBeIncluded.Body),
+                Expression.AndAlso(firstCondition.Body, Expression.Invoke(conditionToBeIncluded, firstCondition.Parameters[0])),
                 firstCondition.Parameters[0]);
         }
     }

@@ -37,10 +37,10 @@ namespace Meltelix.Core.Infrastructure
             await fileStream.WriteAsync(bytes, 0, bytes.Length);
         }
 
-        public Task<List<(string fileName, string fullName)>> ExtractZipFileToDirectory(string zipFilePath,
+        public Task<List<(string fileName, string destinationPath)>> ExtractZipFileToDirectory(string zipFilePath,
             string destinationDirectory)
         {
-            var filesList = new List<(string fileName, string fullName)>();
+            var filesList = new List<(string fileName, string destinationPath)>();
 
             Directory.CreateDirectory(destinationDirectory);
 

@@ -146,7 +146,7 @@ static class Program
 
     internal static DateTime ParseUtcTimestamp(string? when)
     {
-        if (string.IsNullOrWhiteSpace(when) || when.Contains("T"))
+        if (string.IsNullOrWhiteSpace(when))
             return DateTime.UtcNow;
 
         if (DateTimeOffset.TryParse(when,

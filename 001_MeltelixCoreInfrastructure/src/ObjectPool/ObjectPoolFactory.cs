@@ -46,7 +46,7 @@ namespace Meltelix.Core.Infrastructure.ObjectPool
 
 			// The creator passed with the first call for a key wins; later creators for the same
 			// key are ignored.
-			return await GetOrCreatePoolAsync(poolKey, async () => new ObjectPool<T>(objectCreatorFactoryMethod, poolKey, poolSize), poolSize);
+			return await GetOrCreatePoolAsync<T>(poolKey, async () => new ObjectPool<T>(objectCreatorFactoryMethod, poolKey, poolSize), poolSize);
 		}
 
 		public async Task<IObjectPool<T>> AddPoolFactoryIfNotExistAsync<TP1, T>(Func<TP1, Task<T>> objectCreatorFactoryMethod, TP1 param, string poolContainerKey = null, int poolSize = 5)

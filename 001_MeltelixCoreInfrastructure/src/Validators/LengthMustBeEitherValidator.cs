@@ -8,7 +8,7 @@ namespace Meltelix.Core.Infrastructure.Validators
     /// Accepts only string lengths listed in the values. For example, {5, 9} passes "12345" and
     /// "123456789" but fails "1234".
     /// </summary>
-    public class LengthMustBeEitherValidator : RuleValidator<LengthValidator, LengthMustBeEither>, IRuleValidator
+    public class LengthMustBeEitherValidator : RuleValidator<LengthMustBeEitherValidator, LengthMustBeEither>, IRuleValidator
     {
         private readonly int[] _values;
 
