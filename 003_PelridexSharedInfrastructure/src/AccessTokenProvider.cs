@@ -69,7 +69,7 @@ public sealed partial class AccessTokenProvider : IAccessTokenProvider
 
         _hostConnection = new HostConnection(
             RetryCount,
-            TimeSpan.FromMinutes(value: TenantApiInsecurePathConstants.CircuitBreakerRetryDelaySeconds));
+            TimeSpan.FromSeconds(value: TenantApiInsecurePathConstants.CircuitBreakerRetryDelaySeconds));
 
         _lock = new SemaphoreSlim(1, 1);
         _expiresAt = DateTimeOffset.MinValue;
@@ -249,10 +249,10 @@ public sealed partial class AccessTokenProvider : IAccessTokenProvider
     /// </summary>
     private bool HasSubscriptionVariables()
     {
-        if (string.IsNullOrWhiteSpace(s: GlobalData.DeviceSubscription.Tn) ||
-            string.IsNullOrWhiteSpace(s: GlobalData.DeviceSubscription.Pn) ||
-            string.IsNullOrWhiteSpace(s: GlobalData.DeviceSubscription.Cid) ||
-            string.IsNullOrWhiteSpace(s: GlobalData.DeviceSubscription.Cs))
+        if (string.IsNullOrWhiteSpace(GlobalData.DeviceSubscription.Tn) ||
+            string.IsNullOrWhiteSpace(GlobalData.DeviceSubscription.Pn) ||
+            string.IsNullOrWhiteSpace(GlobalData.DeviceSubscription.Cid) ||
+            string.IsNullOrWhiteSpace(GlobalData.DeviceSubscription.Cs))
         {
             return false;
         }
@@ -265,7 +265,7 @@ public sealed partial class AccessTokenProvider : IAccessTokenProvider
         try
         {
             var tenantUrl =
-                $"{GlobalData.BU}/{GlobalData.Tid}/{GlobalData.Pid}/{GlobalData.Eid}/{GlobalData.Mid}";
+                $"{GlobalData.BU}{GlobalData.Tid}/{GlobalData.Pid}/{GlobalData.Eid}/{GlobalData.Mid}";
             var response = await _httpRequestFactory.GetAsync(tenantUrl);
 
             if (!response.IsSuccessStatusCode)

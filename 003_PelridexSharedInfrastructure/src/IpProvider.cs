@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Meltelix.Core.Infrastructure;
 
 namespace Pelridex.Shared.Infrastructure;
 
@@ -23,7 +24,7 @@ public class IpProvider
         }
 
         // Null means no service gave a valid address.
-        _ipAddress = AsyncMethodHelper.RunSync(GetMostReliableIpAddressAsync) ?? GetLocalIpAddress();
+        _ipAddress = AsyncHelper.RunSync(GetMostReliableIpAddressAsync) ?? GetLocalIpAddress();
         return _ipAddress;
     }
 
@@ -35,7 +36,7 @@ public class IpProvider
 
             // Connecting a UDP socket sends no packets. It only picks a route, so LocalEndPoint
             // then holds the address of the interface used to reach the internet.
-            socket.Connect("8.8.8.8", 65530);
+            socket.Connect(Config.Rv("RouteProbeAddress") ?? "8.8.8.8", 65530);
             return socket.LocalEndPoint is not IPEndPoint endPoint ? null : endPoint.Address.ToString();
         }
         catch (Exception)
@@ -78,8 +79,15 @@ public class IpProvider
         }
     }
 
+    /// <summary>
+    /// The setting IpServices (addresses separated by commas) replaces the built-in list.
+    /// </summary>
     private static List<string> GetIpServices()
     {
+        var configured = Config.Rv("IpServices");
+        if (!string.IsNullOrWhiteSpace(configured))
+            return configured.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+
         return new List<string>
         {
             "http://ipinfo.io/ip",

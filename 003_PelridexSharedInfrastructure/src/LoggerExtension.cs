@@ -14,18 +14,23 @@ public static class LoggerExtension
 {
     /// <summary>
     /// An entry is sent only when a bus is given and troubleshooting is enabled globally; otherwise
-    /// nothing is recorded.
+    /// nothing is recorded. With writeToConsole the message is also written to the console.
     /// </summary>
     public static void LogTroubleshoot(this ILogger logger, string message, string className = null,
-        string methodName = null, ILogCommandBus? logCommandBus = null, bool avoidDupes = false)
+        string methodName = null, ILogCommandBus? commandBus = null, bool avoidDupes = false, bool writeToConsole = false)
     {
         try
         {
-            if (logCommandBus != null && GlobalData.EnableTroubleshoot)
+            if (writeToConsole)
+            {
+                Console.WriteLine(message);
+            }
+
+            if (commandBus != null && GlobalData.EnableTroubleshoot)
             {
                 // Only exceptions thrown synchronously by this call reach the catch below, because
                 // the returned task is not awaited.
-                logCommandBus.AddLogCommandAsync(new AddLogCommand
+                commandBus.AddLogCommandAsync(new AddLogCommand
                 {
                     Context = className + "." + methodName,
                     LogLevel = LogLevel.Debug,

@@ -13,7 +13,7 @@ public sealed class TransTokenProvider : ITransTokenProvider
     private static readonly TimeSpan TokenTtl = TimeSpan.FromHours(5);
     private const int TimeoutSeconds = 120;
 
-    private readonly IHttpRequestFactory _httpClientFactory;
+    private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogCommandBus _logCommandBus;
     private readonly SemaphoreSlim _mutex = new(1, 1);
     private readonly string _url;
@@ -22,7 +22,7 @@ public sealed class TransTokenProvider : ITransTokenProvider
     private string? _cachedToken;
     private DateTimeOffset _expiresAt = DateTimeOffset.MinValue;
 
-    public TransTokenProvider(IHttpRequestFactory httpClientFactory, ILogCommandBus logCommandBus)
+    public TransTokenProvider(IHttpClientFactory httpClientFactory, ILogCommandBus logCommandBus)
     {
         _httpClientFactory = httpClientFactory;
         _logCommandBus = logCommandBus;
@@ -30,7 +30,7 @@ public sealed class TransTokenProvider : ITransTokenProvider
         _logger = ApplicationLoggerFactory.CreateLogger<TransTokenProvider>();
     }
 
-    public async Task<(string token, bool fromCache)> GetTokenAsync(bool forceRefresh = false,
+    public async Task<(string accessToken, bool error)> GetTokenAsync(bool forceRefresh = false,
         CancellationToken ct = default)
     {
         // The linked source ends the call when either the caller cancels or 120 seconds pass, and
@@ -88,13 +88,13 @@ public sealed class TransTokenProvider : ITransTokenProvider
             {
                 // Publishing is not awaited, so the original exception is rethrown without waiting
                 // on the log channel.
-                _ = _logCommandBus.PublishAsync(new StandardCommandParameters("ACRNMCR", IpProvider.MyIp, "E.IP.3017",
+                _ = _logCommandBus.PublishAsync(new StandardCommandParameters("ACRNMCR", IpProvider.GetIpAddress(), "E.IP.3017",
                     ex.ToString()));
                 throw;
             }
             catch (Exception ex)
             {
-                _ = _logCommandBus.PublishAsync(new StandardCommandParameters("ACRNMCR", IpProvider.MyIp, "E.IP.3017",
+                _ = _logCommandBus.PublishAsync(new StandardCommandParameters("ACRNMCR", IpProvider.GetIpAddress(), "E.IP.3017",
                     ex.ToString()));
                 throw;
             }

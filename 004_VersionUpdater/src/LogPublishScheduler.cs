@@ -11,7 +11,7 @@ class LogPublishScheduler
     public LogPublishScheduler(ICommandBus commandBus)
     {
         _commandBus = commandBus;
-
+        SetupHeartBeat();
     }
 
     private void SetupHeartBeat()

@@ -128,4 +128,9 @@ public class HttpRequestFactory : IHttpRequestFactory
             .WithBearerToken(bearerToken)
             .SendAsync(CancellationToken.None);
     }
+
+    public string GetUri(string baseUri, string path)
+    {
+        return new Uri(new Uri(baseUri.TrimEnd('/') + "/"), path.TrimStart('/')).ToString();
+    }
 }

@@ -30,5 +30,9 @@ namespace Pelridex.Shared.Infrastructure.HttpClientHelpers
         Task<HttpResponseMessage> PostFileAsync(string requestUri, string filePath, string apiParamName, string bearerToken);
         Task<HttpResponseMessage> PutAsync(string requestUri, object value);
         Task<HttpResponseMessage> PutAsync(string requestUri, object value, string bearerToken);
+        /// <summary>
+        /// The address of path under baseUri.
+        /// </summary>
+        string GetUri(string baseUri, string path);
     }
 }

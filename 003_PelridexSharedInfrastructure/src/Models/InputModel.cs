@@ -1,7 +1,6 @@
 using System;
 using LiteDB;
 using Newtonsoft.Json;
-using Pelridex.Shared.Infrastructure.Shared;
 
 namespace Pelridex.Shared.Infrastructure.Models
 {

@@ -11,6 +11,7 @@ using HttpClientHelpers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Commands;
 using Models;
 using Newtonsoft.Json;
 using RepositoryServices;
@@ -18,10 +19,10 @@ using RepositoryServices.SqliteDb;
 using RepositoryServices.SqliteDb.Entities;
 
 /// <summary>
-/// Hosted loop that prunes the local logger database about once a day and can pick frequent recent
-/// errors and hand them to the log command bus.
+/// Hosted loop that prunes the local logger database about once a day; as the handler of
+/// PublishLogCommand it picks frequent recent errors and hands them to the log command bus.
 /// </summary>
-public class LogPublishingService : BackgroundService
+public class LogPublishingService : BackgroundService, ICommandHandler<PublishLogCommand>
 {
     private readonly IHttpRequestFactory _httpRequest;
     private readonly ILogCommandBus _logCommandBus;
@@ -79,6 +80,32 @@ public class LogPublishingService : BackgroundService
         finally
         {
             _logger.LogInformation($"{nameof(LogPublishingService)} has completed task execution.");
+        }
+    }
+
+    /// <summary>
+    /// When the subscription allows it, each picked log is published and, once published, marked so
+    /// that it is not picked again the same day.
+    /// </summary>
+    public async Task Handle(PublishLogCommand command)
+    {
+        if (!await UserCanPublish(CancellationToken.None))
+        {
+            return;
+        }
+
+        foreach (var log in await GetLogsToUpload(CancellationToken.None))
+        {
+            var (success, _) = await Publish(log, CancellationToken.None);
+            if (!success)
+            {
+                continue;
+            }
+
+            await using var dbContext = await _loggerDbContextFactory.CreateDbContextAsync();
+            await dbContext.Logs.Where(x => x.Id == log.Id).ExecuteUpdateAsync(setters => setters
+                .SetProperty(x => x.LastPublishedAt, DateTime.UtcNow)
+                .SetProperty(x => x.NumberOfTimesPublished, x => x.NumberOfTimesPublished + 1));
         }
     }
 
@@ -180,23 +207,22 @@ public class LogPublishingService : BackgroundService
         {
             var uri = _httpRequest.GetUri(Settings.API_URI, "Global/Log");
 
-            var data = new
+            // The wire model stamps machine, user, IP address and tenant when it is built.
+            var data = new LogInputModel
             {
-                inputModel.Date,
-                inputModel.Distributor,
-                inputModel.SystemMessage,
-                inputModel.Pc_Name,
-                inputModel.OsVersion,
-                inputModel.OsMultiKey,
-                inputModel.PersonalKey,
-                inputModel.LogMessage,
-                inputModel.UserId,
-                inputModel.LogType,
-                inputModel.AppVersion
+                LogLevel = inputModel.LogLevel,
+                Log = inputModel.Log,
+                Context = inputModel.Context,
+                HashKey = inputModel.HashKey,
+                Count = inputModel.Count,
+                StartedAt = inputModel.StartedAt,
+                LastOccurredAt = inputModel.LastOccurredAt,
+                LastPublishedAt = inputModel.LastPublishedAt,
+                NumberOfTimesPublished = inputModel.NumberOfTimesPublished
             };
 
-            // The anonymous type's property names become the JSON keys, so renaming a member
-            // changes the payload.
+            // The model's property names become the JSON keys, so renaming a member changes the
+            // payload.
             var jsondata = JsonConvert.SerializeObject(data);
 
             var errorMessage = new ExceptionNotificationMessage(jsondata);

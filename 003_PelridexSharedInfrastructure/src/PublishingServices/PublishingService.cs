@@ -1,6 +1,5 @@
 using Pelridex.Shared.Infrastructure.HttpClientHelpers;
 using Pelridex.Shared.Infrastructure.Models;
-using Pelridex.Shared.Infrastructure.Shared;
 
 namespace Pelridex.Shared.Infrastructure.PublishingServices;
 

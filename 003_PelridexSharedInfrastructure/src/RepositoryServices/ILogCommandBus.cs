@@ -9,4 +9,14 @@ public interface ILogCommandBus
     /// This is the only way log entries go out, as AddLogCommand objects.
     /// </summary>
     Task AddLogCommandAsync(AddLogCommand command);
+
+    /// <summary>
+    /// Sends a log entry to the log server; throws when it is not accepted.
+    /// </summary>
+    void Publish(ExceptionNotificationMessage message);
+
+    /// <summary>
+    /// Sends a failure report to the log server.
+    /// </summary>
+    Task PublishAsync(StandardCommandParameters parameters);
 }
