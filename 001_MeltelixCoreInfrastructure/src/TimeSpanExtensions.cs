@@ -27,29 +27,27 @@ public static class TimeSpanExtensions
         var hours = 0;
         var minutes = 0;
 
-        // A seconds part over 30 rounds the minute up without carrying, so 1 h 59 m 45 s gives "1h
-        // 60m".
+        // A seconds part over 30 rounds the minute up, carried into the hours, so 1 h 59 m 45 s
+        // gives "2h 0m".
         if (totalSeconds > 24 * 3600 - 1)
         {
             hours = time.Days * 24 + time.Hours;
             minutes = time.Minutes + (time.Seconds > 30 ? 1 : 0);
-            return $"{hours}h {minutes}m";
         }
-
-        if (totalSeconds > 3600 - 1)
+        else if (totalSeconds > 3600 - 1)
         {
             hours = time.Hours;
             minutes = time.Minutes + (time.Seconds > 30 ? 1 : 0);
-            return $"{hours}h {minutes}m";
         }
-
         // Below 59 seconds the result is always "0h 0m".
-        if (totalSeconds > 60 - 1)
+        else if (totalSeconds > 60 - 1)
         {
             hours = 0;
             minutes = time.Minutes + (time.Seconds > 30 ? 1 : 0);
         }
 
+        hours += minutes / 60;
+        minutes %= 60;
         return $"{hours}h {minutes}m";
     }
 

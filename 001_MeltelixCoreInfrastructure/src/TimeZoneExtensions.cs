@@ -30,8 +30,7 @@ public static class TimeZoneExtensions
     }
 
     /// <summary>
-    /// Reads the value as wall-clock time in the zone and returns it round-tripped through UTC; the
-    /// second leg ignores timeZoneOffset.
+    /// Reads the value as wall-clock time in the zone and returns it round-tripped through UTC.
     /// </summary>
     public static DateTime AsTimeZone(this DateTime value, string timeZone, int timeZoneOffset = 0)
     {
@@ -39,7 +38,7 @@ public static class TimeZoneExtensions
         var t = DateTime
             .SpecifyKind(value, DateTimeKind.Unspecified)
             .CopyToAnotherTimeZoneUtc(timeZone, timeZoneOffset)
-            .ToTimeZone(timeZone);
+            .ToTimeZone(timeZone, timeZoneOffset);
 
         return t;
     }

@@ -253,7 +253,7 @@ public partial class TokenProvider : ITokenProvider
 		LoggerExtension.LogTroubleshoot(_logger, DescribeSubscription(entity), _controllerName, nameof(DoWork), _logCommandBus);
 		LoggerExtension.LogTroubleshoot(_logger, $"Tenant:{tenant.TenantName}, Product:{tenant.ProductName}, ClientId:{tenant.ClientId}", _controllerName, nameof(DoWork), _logCommandBus);
 		// Tenant values are copied only into a new row. An existing row keeps its stored values,
-		// and GlobalData is not refreshed from the tenant in that case.
+		// and those are loaded into GlobalData.
 		if (isNew)
 		{
 			entity.Pn = tenant.ProductName;
@@ -267,7 +267,13 @@ public partial class TokenProvider : ITokenProvider
 			await dbContext.AssetSubscriptions.AddAsync(entity);
 		}
 		else
+		{
+			GlobalData.DeviceSubscription.Tn = entity.Tn;
+			GlobalData.DeviceSubscription.Pn = entity.Pn;
+			GlobalData.DeviceSubscription.Cid = entity.Cid;
+			GlobalData.DeviceSubscription.Cs = entity.Cs;
 			dbContext.AssetSubscriptions.Update(entity);
+		}
 
 		await dbContext.SaveChangesAsync();
 		LoggerExtension.LogTroubleshoot(_logger, DescribeSubscription(entity), _controllerName, nameof(DoWork), _logCommandBus);

@@ -12,7 +12,9 @@ var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings {
 Config.Load(builder.Configuration);
 ServiceRegistrar.RegisterServices(builder.Services);
 
-using var host = builder.Build();
+// The host is not disposed: the session watchdog's and the heartbeat's timers run until the process
+// ends and keep using its logger factory and services.
+var host = builder.Build();
 ApplicationLoggerFactory.AddLoggerFactory(host.Services.GetRequiredService<ILoggerFactory>());
 
 Directory.CreateDirectory(ProcessInfo.PrimaryDataPath);
@@ -24,7 +26,8 @@ await CreateDatabaseAsync<LoggerDbContext>();
 using var scope = host.Services.CreateScope();
 var scopedService = scope.ServiceProvider.GetRequiredService<ScopedService>();
 await scopedService.StartAsync(CancellationToken.None);
-await host.RunAsync();
+await host.StartAsync();
+await host.WaitForShutdownAsync();
 await scopedService.StopAsync(CancellationToken.None);
 
 async Task CreateDatabaseAsync<TContext>() where TContext : DbContext

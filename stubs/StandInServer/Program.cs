@@ -18,7 +18,6 @@ var lifetime = TimeSpan.FromSeconds(app.Configuration.GetValue("TokenLifetimeSec
 var tenants = app.Configuration.GetSection("Tenants").Get<List<Tenant>>() ?? new();
 var transTokens = new ConcurrentDictionary<string, DateTime>();
 var secretCodes = new ConcurrentDictionary<string, string>();
-var accessTokens = new ConcurrentDictionary<string, DateTime>();
 var logs = new ConcurrentQueue<string>();
 string? latestTransToken = null;
 
@@ -92,9 +91,7 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
     if (!tenants.Any(t => t.ClientId == clientId && t.ClientSecret == clientSecret))
         return Results.Json(new { error = "invalid_client" }, statusCode: 400);
 
-    var accessToken = NewToken();
-    accessTokens[accessToken] = DateTime.UtcNow + lifetime;
-    return Results.Json(new { access_token = accessToken, token_type = "Bearer", expires_in = (int)lifetime.TotalSeconds });
+    return Results.Json(new { access_token = NewToken(), token_type = "Bearer", expires_in = (int)lifetime.TotalSeconds });
 });
 
 app.MapPost("/Global/Log", async (HttpRequest request) =>

@@ -59,7 +59,8 @@ public class DataTests
     {
         Assert.Equal("26h 5m 0s", new TimeSpan(1, 2, 5, 0).ToTotalHoursFormat());
         Assert.Equal("5m 3s", new TimeSpan(0, 5, 3).ToTotalHoursFormat());
-        Assert.Equal("1h 60m", new TimeSpan(1, 59, 45).ToHoursAndMinutes());
+        Assert.Equal("2h 0m", new TimeSpan(1, 59, 45).ToHoursAndMinutes());
+        Assert.Equal("1h 0m", new TimeSpan(0, 59, 45).ToHoursAndMinutes());
         Assert.Equal("1h 0m", TimeSpan.FromHours(25).ToTimeFormat());
         Assert.Equal("60m 0s", TimeSpan.FromMinutes(90).ToMinutesAndSecondsFormat());
         Assert.Equal(2.15, 135.ToHourly());
@@ -69,6 +70,7 @@ public class DataTests
         Assert.Equal(new DateTime(2026, 7, 1, 14, 0, 0), utc.ToTimeZone("Europe/Berlin"));
         Assert.Equal(new DateTime(2026, 7, 1, 13, 30, 0), utc.ToTimeZone("Nowhere/Custom", 90));
         Assert.Equal(utc, new DateTime(2026, 7, 1, 14, 0, 0).CopyToAnotherTimeZoneUtc("Europe/Berlin", 0));
+        Assert.Equal(new DateTime(2026, 7, 1, 5, 30, 0), new DateTime(2026, 7, 1, 5, 30, 0).AsTimeZone("Bar/Nowhere", 330));
     }
 
     [Fact]

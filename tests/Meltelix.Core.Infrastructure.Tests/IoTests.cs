@@ -80,7 +80,10 @@ public class IoTests
     [Fact]
     public void DownloadsAttachmentsFromAUrl()
     {
-        var port = Random.Shared.Next(20000, 40000);
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();

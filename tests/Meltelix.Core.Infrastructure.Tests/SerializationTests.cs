@@ -126,6 +126,7 @@ public class SerializationTests
         var keys = new KeyProvider();
         var protector = new SensitiveDataProtector(keys, new JsonTextSerializer());
         await keys.AddKeyAsync(tenant, 3, "version-1");
+        var rotatedPayload = await protector.ProtectAndSerialize(new Account { Pin = "5555" }, tenant, 3);
         await keys.AddKeyAsync(tenant, 3, "version-2");
 
         var protectedAccount = await protector.Protect(new Account { Pin = "9999" }, tenant, 3);
@@ -135,6 +136,7 @@ public class SerializationTests
         Assert.Equal("9999", (await protector.Unprotect(protectedAccount, tenant, 3)).Pin);
         Assert.DoesNotContain("1234", payload);
         Assert.Equal("1234", (await protector.DeserializeAndUnprotect<Account>(payload, tenant, 3)).Pin);
+        Assert.Equal("5555", (await protector.DeserializeAndUnprotect<Account>(rotatedPayload, tenant, 3)).Pin);
         await Assert.ThrowsAsync<InvalidOperationException>(() => protector.ProtectAndSerialize(new Account(), Guid.NewGuid(), 3));
     }
 }

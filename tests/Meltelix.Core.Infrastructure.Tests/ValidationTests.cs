@@ -78,6 +78,9 @@ public class ValidationTests
         Assert.Equal(new[] { "too short", "Age has invalid value. Value must be a number greater than or equal to 18" },
             result.ValidationErrors.Select(error => error.ErrorMessage).OrderBy(m => m.Length).ToArray());
         Assert.True(validator.Validate(new Person { Name = "Ali", Age = 18 }).IsValid);
+        Assert.Equal(new[] { ("Code", "Length"), ("Zip", "LengthMustBeEither") },
+            NewValidator().Validate(new Person { Name = "Mary", Email = "mary@example.com", Age = 30, Phone = "555-1234" })
+                .ValidationErrors.Select(error => (error.PropertyName, error.Validator)).OrderBy(e => e.PropertyName).ToArray());
     }
 
     [Fact]

@@ -83,7 +83,7 @@ public class PlainPiecesTests
     public void IpAddressComesFromTheConfiguredServiceThenFromCache()
     {
         var calls = 0;
-        using var server = new RecordingServer(() => Interlocked.Increment(ref calls) > 0 ? "10.1.2.3" : "");
+        using var server = new RecordingServer(() => Interlocked.Increment(ref calls) > 1 ? "10.1.2.3" : "");
         Config.Load(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["IpServices"] = $"{server.Url}missing-service-answers-nothing, {server.Url}ip",

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Pelridex.Shared.Infrastructure.RepositoryServices.SqliteDb;
@@ -70,6 +71,11 @@ public class TokenProviderTests(ShortLivedTokenServer server) : IClassFixture<Sh
     {
         using var services = TestEnvironment.StartServices(server);
         var provider = services.CreateScope().ServiceProvider.GetRequiredService<ITokenProvider>();
+        int Discoveries()
+        {
+            using var logs = services.GetRequiredService<IDbContextFactory<LoggerDbContext>>().CreateDbContext();
+            return logs.Troubleshoots.Count(t => t.Log.Contains("Secret Code Discovered"));
+        }
 
         var secretCode = await provider.GetTransportToken();
 
@@ -77,6 +83,8 @@ public class TokenProviderTests(ShortLivedTokenServer server) : IClassFixture<Sh
         Assert.Equal(secretCode, await provider.GetTransportToken());
         Assert.Equal(secretCode, await provider.GetTransportToken(true, "stale-code"));
         Assert.Equal(secretCode, await provider.GetTransportToken(true, secretCode));
+        // Only the first call and the renewal of the current code ask the stand-in again.
+        Assert.Equal(2, await TestEnvironment.WaitFor(Discoveries, count => count >= 2));
     }
 
     [Fact]
@@ -90,9 +98,16 @@ public class TokenProviderTests(ShortLivedTokenServer server) : IClassFixture<Sh
         await Task.Delay(TimeSpan.FromSeconds(2.5));
         var renewed = await provider.GetAccessToken();
 
+        // A second provider as a new process starts it: only the saved row, no subscription or secret in memory.
+        GlobalData.DeviceSubscription = new();
+        typeof(TokenProvider).GetField("_applicationActiveSecret", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        var restarted = await services.CreateScope().ServiceProvider.GetRequiredService<ITokenProvider>().GetAccessToken(true);
+
         Assert.False(string.IsNullOrEmpty(token));
         Assert.Equal(token, cached);
         Assert.NotEqual(token, renewed);
+        Assert.False(string.IsNullOrEmpty(restarted));
+        Assert.Equal("acme-device-secret", GlobalData.DeviceSubscription.Cs);
         await using var shared = services.GetRequiredService<IDbContextFactory<SharedDbContext>>().CreateDbContext();
         Assert.Equal("acme-device", shared.AssetSubscriptions.Single().Cid);
     }

@@ -18,8 +18,6 @@ namespace Meltelix.Core.Domain.Common
 
         public string DisplayName { get; }
 
-        public override string ToString() => DisplayName;
-
         public static IEnumerable<T> GetAll<T>() where T : Enumeration, new() =>
             typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly)
                 .Select(field => field.GetValue(null)).OfType<T>();

@@ -16,10 +16,10 @@ namespace Meltelix.Core.Infrastructure.Security
 		private const int TagBytes = 32;
 		private const int Iterations = 10000;
 
-		public static string SimpleEncryptWithPassword(this string secretMessage, string password, byte[] nonSecretPayload = null)
+		public static string SimpleEncryptWithPassword(this string secretMessage, string password)
 		{
 			ThrowException.IfNull(secretMessage);
-			return Convert.ToBase64String(SimpleEncryptWithPassword(Encoding.UTF8.GetBytes(secretMessage), password, nonSecretPayload));
+			return Convert.ToBase64String(SimpleEncryptWithPassword(Encoding.UTF8.GetBytes(secretMessage), password));
 		}
 
 		public static string SimpleDecryptWithPassword(this string encryptedMessage, string password, int nonSecretPayloadLength = 0, bool throwOnFailure = true)
@@ -37,11 +37,10 @@ namespace Meltelix.Core.Infrastructure.Security
 			return plainText == null ? null : Encoding.UTF8.GetString(plainText);
 		}
 
-		public static byte[] SimpleEncryptWithPassword(byte[] secretMessage, string password, byte[] nonSecretPayload = null)
+		public static byte[] SimpleEncryptWithPassword(byte[] secretMessage, string password)
 		{
 			ThrowException.IfNull(secretMessage);
 			ThrowException.IfNull(password);
-			nonSecretPayload ??= Array.Empty<byte>();
 			var cryptSalt = RandomNumberGenerator.GetBytes(SaltBytes);
 			var authSalt = RandomNumberGenerator.GetBytes(SaltBytes);
 
@@ -50,7 +49,7 @@ namespace Meltelix.Core.Infrastructure.Security
 			aes.GenerateIV();
 			var cipherText = aes.EncryptCbc(secretMessage, aes.IV);
 
-			var message = nonSecretPayload.Concat(cryptSalt).Concat(authSalt).Concat(aes.IV).Concat(cipherText).ToArray();
+			var message = cryptSalt.Concat(authSalt).Concat(aes.IV).Concat(cipherText).ToArray();
 			var tag = HMACSHA256.HashData(DeriveKey(password, authSalt), message);
 			return message.Concat(tag).ToArray();
 		}

@@ -80,7 +80,7 @@ public class SensitiveDataUnProtectionContractResolver : DefaultContractResolver
 #pragma warning disable CA1031 // Do not catch general exception types
             if (!string.IsNullOrWhiteSpace(_decryptionKey)) //legacy decryption
             {
-               var decryptedValue = encryptedValue.SimpleDecryptWithPassword(_decryptionKey, 0, false);
+               var decryptedValue = encryptedValue.SimpleDecryptWithPassword(_decryptionKey, 0, true);
                //try to decipher legacy multi encrypted strings
                while (decryptedValue != null)
                {

@@ -32,7 +32,7 @@ namespace Meltelix.Core.Infrastructure.Validators
                 ErrorMessage = errorMessage;
             }
 
-            if (!value.IsSimpleType())
+            if (value != null && !value.IsSimpleType())
             {
                 throw new NotSupportedException("Value must be simple type");
             }
@@ -48,7 +48,7 @@ namespace Meltelix.Core.Infrastructure.Validators
 
                 return new RuleResult
                 {
-                    Error = new ValidationError(errorMessage, value, Name, PropertyName, value.GetType())
+                    Error = new ValidationError(errorMessage, value, Name, PropertyName, value?.GetType())
                 };
             }
 

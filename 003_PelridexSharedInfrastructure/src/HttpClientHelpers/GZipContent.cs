@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
 
@@ -13,7 +12,6 @@ public class GZipContent : ByteArrayContent
 {
     public GZipContent(object value) : base(Compress(JsonConvert.SerializeObject(value)))
     {
-        Headers.ContentType = new MediaTypeHeaderValue("application/json") { CharSet = "utf-8" };
         Headers.ContentEncoding.Add("gzip");
     }
 
