@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Meltelix.Core.Infrastructure.Logging;
@@ -45,7 +44,7 @@ namespace Meltelix.Core.Infrastructure
                 var result = JsonConvert.DeserializeObject<T>(serializedResult);
                 return result;
             }
-            catch (SerializationException jex)
+            catch (JsonException jex)
             {
                 await cache.RemoveAsync(key, new CancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
                 Logger.LogError(jex, "Cache value deserialization error {CacheKey}", key);
@@ -75,7 +74,7 @@ namespace Meltelix.Core.Infrastructure
                 var result = JsonConvert.DeserializeObject<T>(serializedResult);
                 return result;
             }
-            catch (SerializationException jex)
+            catch (JsonException jex)
             {
                 cache.Remove(key);
                 Logger.LogError(jex, "Cache value deserialization error {CacheKey}", key);

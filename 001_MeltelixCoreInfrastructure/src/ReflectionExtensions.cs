@@ -37,7 +37,7 @@ public static class ReflectionExtensions
                    typeof(TimeSpan),
                    typeof(Guid)
                }.Contains(objectType)
-               || Convert.GetTypeCode(objectType) != TypeCode.Object;
+               || Type.GetTypeCode(objectType) != TypeCode.Object;
     }
 
     public static bool HasInterface<T>(this Type type)
@@ -311,11 +311,11 @@ public static class ReflectionExtensions
 
         var pType = propInfo.PropertyType;
 
-        // Null clears reference and Nullable<T> properties; for plain value types it leaves the
-        // old value.
+        // Null clears reference, interface and Nullable<T> properties; for plain value types it
+        // leaves the old value.
         if (propertyValue == null)
         {
-            if (pType == typeof(string) || pType.IsClass)
+            if (pType == typeof(string) || !pType.IsValueType)
             {
                 propInfo.SetValue(target, null);
                 return;
@@ -326,13 +326,21 @@ public static class ReflectionExtensions
             return;
         }
 
-        // Guid needs its own parse step because Convert.ChangeType does not produce Guid; nullable
-        // targets convert to the underlying type.
+        // A value the property already accepts is set as it is. Guid and enums need their own
+        // parse step because Convert.ChangeType produces neither; nullable targets convert to the
+        // underlying type.
+        var underlyingType = Nullable.GetUnderlyingType(pType) ?? pType;
         propInfo.SetValue(target,
-            pType == typeof(string)
-                ? propertyValue.ToString()
-                : pType == typeof(Guid)
-                    ? new Guid(propertyValue.ToString())
-                    : Convert.ChangeType(propertyValue, Nullable.GetUnderlyingType(pType) ?? pType));
+            pType.IsInstanceOfType(propertyValue)
+                ? propertyValue
+                : pType == typeof(string)
+                    ? propertyValue.ToString()
+                    : underlyingType == typeof(Guid)
+                        ? new Guid(propertyValue.ToString())
+                        : underlyingType.IsEnum
+                            ? propertyValue is string enumText
+                                ? Enum.Parse(underlyingType, enumText)
+                                : Enum.ToObject(underlyingType, propertyValue)
+                            : Convert.ChangeType(propertyValue, underlyingType));
     }
 }

@@ -21,6 +21,7 @@ namespace Pelridex.Shared.Infrastructure
         private readonly Delegate _processor;
         private readonly CancellationTokenSource _tokenSource;
         private readonly ILogger _logger;
+        private bool _disposed;
 
         public LocalMemoryQueue(string queueName, Delegate processor, int numberOfThreads = 1)
         {
@@ -47,9 +48,13 @@ namespace Pelridex.Shared.Infrastructure
             int numberOfThreads = 1)
         {
             // For a name already registered, GetOrAdd returns the existing queue, and the
-            // processor and thread count passed here are not applied.
-            return AllLocalQueues.GetOrAdd(queueName,
-                _ => new LocalMemoryQueue(queueName, processor, numberOfThreads));
+            // processor and thread count passed here are not applied. The lock keeps two callers
+            // from building two queues for one new name.
+            lock (AllLocalQueues)
+            {
+                return AllLocalQueues.GetOrAdd(queueName,
+                    _ => new LocalMemoryQueue(queueName, processor, numberOfThreads));
+            }
         }
 
         public int ItemsInQueue => _itemQueue.Count;
@@ -107,12 +112,20 @@ namespace Pelridex.Shared.Infrastructure
             while (!ctSource.IsCancellationRequested)
             {
                 // Each worker takes at most one item per pass and then waits 100 ms, so one worker
-                // handles at most about ten items a second.
+                // handles at most about ten items a second. An item whose processor throws is logged
+                // and dropped, and the worker goes on.
                 if (_itemQueue.TryDequeue(out var items))
                 {
                     if (items != null)
                     {
-                        _processor.DynamicInvoke(items);
+                        try
+                        {
+                            _processor.DynamicInvoke(items);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError(ex, "Error in LocalMemoryQueue processor.");
+                        }
                     }
                 }
                 // Cancellation during this delay ends the worker task as canceled.
@@ -128,15 +141,24 @@ namespace Pelridex.Shared.Infrastructure
 
         private void Dispose(bool disposing)
         {
-            if (!disposing)
+            if (!disposing || _disposed)
             {
                 return;
             }
 
+            _disposed = true;
             _tokenSource.Cancel();
+            // Workers finish the item in hand; a worker that was waiting or had not started ends
+            // as canceled.
+            try
+            {
+                Task.WaitAll(_allTasks.ToArray());
+            }
+            catch (AggregateException ex) when (ex.InnerExceptions.All(e => e is OperationCanceledException))
+            {
+            }
             _allTasks.Clear();
             _tokenSource.Dispose();
-            Task.WaitAll(_allTasks.ToArray());
             // This queue's name is found by reference comparison, so only this instance's registry
             // entry is removed.
             AllLocalQueues.TryRemove(AllLocalQueues.Keys.FirstOrDefault(ChkCallingDispose), out _);

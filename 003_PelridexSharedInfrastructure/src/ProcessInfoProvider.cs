@@ -35,12 +35,16 @@ public class ProcessInfoProvider
             {
                 // If the domain query fails or returns an empty name, the bare user name is
                 // returned.
-                if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, SessionInfoClass.DomainName, out buffer, out strLen) && strLen > 1)
+                if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, SessionInfoClass.DomainName, out buffer, out strLen))
                 {
-                    username = Marshal.PtrToStringAnsi(buffer) + @"\" + username;
+                    if (strLen > 1) username = Marshal.PtrToStringAnsi(buffer) + @"\" + username;
                     WTSFreeMemory(buffer);
                 }
             }
+        }
+        else if (sessionInfo)
+        {
+            WTSFreeMemory(buffer);
         }
         return username;
     }

@@ -13,7 +13,7 @@ internal static class ScheduledTasks
     internal static System.Threading.Tasks.Task RegisterAndRunTaskAsync()
     {
         var folder = Path.GetFullPath(GlobalData.Adp);
-        var task = TaskService.Instance.AddTask(
+        using var task = TaskService.Instance.AddTask(
             ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.Item2.Value}",
             new LogonTrigger { UserId = GlobalData.CurrentUser.Item1 },
             new ExecAction(Path.Combine(folder, GlobalData.PelridexProcessName + ".exe"), null, folder));

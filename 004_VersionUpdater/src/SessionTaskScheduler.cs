@@ -55,7 +55,7 @@ internal class SessionTaskScheduler
     {
         try
         {
-            var task = Microsoft.Win32.TaskScheduler.TaskService.Instance.FindTask(ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.Item2.Value}", true);
+            using var task = Microsoft.Win32.TaskScheduler.TaskService.Instance.FindTask(ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.Item2.Value}", true);
             // The existing task is run again at most 10 times in a row; on the 11th attempt the
             // count is reset and the task is registered again.
             if (!(task is null) && _sessionCheckFailedCount < 10)

@@ -20,7 +20,7 @@ public class TaskService
     }
 }
 
-public class Task(string name, Trigger trigger, Action action)
+public class Task(string name, Trigger trigger, Action action) : IDisposable
 {
     public string Name { get; } = name;
     public Trigger Trigger { get; } = trigger;
@@ -42,6 +42,11 @@ public class Task(string name, Trigger trigger, Action action)
             // As with the real scheduler, a program that can't start fails the run, not the caller.
             Console.Error.WriteLine($"Task {Name}: {exec.Path} could not start: {ex.Message}");
         }
+    }
+
+    // The real task holds scheduler references; this one holds nothing to release.
+    public void Dispose()
+    {
     }
 }
 

@@ -44,6 +44,20 @@ public class ConcurrencyTests
     }
 
     [Fact]
+    public async Task PoolCountsEveryConcurrentCreation()
+    {
+        var pool = new ObjectPool<Connection>(() => new Connection(), "shared", 5);
+
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(async () =>
+        {
+            for (var i = 0; i < 50000; i++) await pool.TakeOneAsync();
+        })));
+
+        Assert.Equal(200000, pool.ActiveInstances);
+        Assert.Equal(25, pool.PoolSize);
+    }
+
+    [Fact]
     public async Task MemoryQueueRunsEachItemThroughTheProcessor()
     {
         var seen = new ConcurrentBag<string>();

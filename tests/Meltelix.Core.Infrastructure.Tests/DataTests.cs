@@ -12,6 +12,13 @@ public class DataTests
         public int SortOrder { get; set; }
     }
 
+    public class Holder
+    {
+        public DayOfWeek Day { get; set; }
+        public Guid? Id { get; set; }
+        public ISortable Sortable { get; set; }
+    }
+
     [Serializable]
     public class Note
     {
@@ -90,6 +97,16 @@ public class DataTests
         var note = (Note)typeof(Note).CreateInstance();
         typeof(Note).SetPropertyValue(note, "Hidden", "changed");
         Assert.Equal("changed", typeof(Note).GetPropertyValue<string>(note, "Hidden"));
+        var holder = new Holder { Sortable = new Item() };
+        typeof(Holder).SetPropertyValue(holder, "Id", "0f8fad5b-d9cb-469f-a165-70867728950e");
+        typeof(Holder).SetPropertyValue(holder, "Day", 2);
+        Assert.Equal(DayOfWeek.Tuesday, holder.Day);
+        typeof(Holder).SetPropertyValue(holder, "Day", "Friday");
+        typeof(Holder).SetPropertyValue(holder, "Sortable", null);
+        Assert.Equal((DayOfWeek.Friday, Guid.Parse("0f8fad5b-d9cb-469f-a165-70867728950e"), (ISortable)null), (holder.Day, holder.Id, holder.Sortable));
+        var item = new Item();
+        typeof(Holder).SetPropertyValue(holder, "Sortable", item);
+        Assert.Same(item, holder.Sortable);
 
         Assert.Same(Color.Blue, "blue".ToEnumeration<Color>());
         Assert.Throws<InvalidOperationException>(() => "green".ToEnumeration<Color>());

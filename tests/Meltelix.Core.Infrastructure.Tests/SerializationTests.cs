@@ -1,6 +1,8 @@
 using Meltelix.Core.Infrastructure.Masking;
 using Meltelix.Core.Infrastructure.Security;
 using Meltelix.Core.Infrastructure.Serializers;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace Meltelix.Core.Infrastructure.Tests;
 
@@ -77,6 +79,18 @@ public class SerializationTests
         Assert.Equal(7, serializer.Deserialize<OrderCreated>(untyped, null, false).OrderId);
         Assert.Equal(7, Assert.IsType<OrderCreated>(serializer.Deserialize(untyped, typeof(Message), null, false)).OrderId);
         Assert.Throws<System.Runtime.Serialization.SerializationException>(() => serializer.Deserialize("{not json"));
+        Assert.Null(serializer.Deserialize("{\"MessageType\":\"Shop.Orders.NeverDefinedMessage, Shop\"}", typeof(Message), null, false));
+    }
+
+    [Fact]
+    public void TypeNamesBindOnlyToDataTypes()
+    {
+        var serializer = new JsonTextSerializer();
+        var messages = serializer.Serialize(new List<Message> { new OrderCreated { OrderId = 7 } });
+
+        Assert.Equal(7, Assert.IsType<OrderCreated>(Assert.IsType<List<Message>>(serializer.Deserialize(messages))[0]).OrderId);
+        Assert.Throws<System.Runtime.Serialization.SerializationException>(() =>
+            serializer.Deserialize("{\"$type\":\"System.Text.StringBuilder, System.Private.CoreLib\"}"));
     }
 
     [Fact]
@@ -91,6 +105,22 @@ public class SerializationTests
         Assert.Contains("ann", json);
         Assert.Equal("1234", account.Pin);
         Assert.NotEqual("1234", serializer.Deserialize<Account>(json).Pin);
+    }
+
+    [Fact]
+    public void SensitiveMembersAreFoundUnderCamelCaseNames()
+    {
+        var camelCase = new CamelCaseNamingStrategy();
+        var protect = new JsonSerializerSettings { ContractResolver = new SensitiveDataProtectionContractResolver("key-3") { NamingStrategy = camelCase } };
+        var unprotect = new JsonSerializerSettings { ContractResolver = new SensitiveDataUnProtectionContractResolver("key-3") { NamingStrategy = camelCase } };
+
+        var json = JsonConvert.SerializeObject(new Account { Owner = "ann", Pin = "1234" }, protect);
+        var account = JsonConvert.DeserializeObject<Account>(json, unprotect);
+        JsonConvert.SerializeObject(account, unprotect);
+
+        Assert.Contains("\"pin\"", json);
+        Assert.DoesNotContain("1234", json);
+        Assert.Equal("1234", account.Pin);
     }
 
     private class KeyProvider : ISensitiveDataKeyProvider
@@ -138,5 +168,8 @@ public class SerializationTests
         Assert.Equal("1234", (await protector.DeserializeAndUnprotect<Account>(payload, tenant, 3)).Pin);
         Assert.Equal("5555", (await protector.DeserializeAndUnprotect<Account>(rotatedPayload, tenant, 3)).Pin);
         await Assert.ThrowsAsync<InvalidOperationException>(() => protector.ProtectAndSerialize(new Account(), Guid.NewGuid(), 3));
+
+        var untypedPayload = await protector.ProtectAndSerialize(new Account { Pin = "4321" }, tenant, 3, false);
+        Assert.Equal("4321", Assert.IsType<Account>(await protector.DeserializeAndUnprotect(untypedPayload, typeof(Account), tenant, 3)).Pin);
     }
 }

@@ -63,6 +63,8 @@ public class ValidationTests
         Assert.Contains(("Phone", "Pattern"), failed);
         Assert.DoesNotContain(("Age", "Min"), failed);
         Assert.Contains(result.ValidationErrors, error => error.ErrorMessage == "Zip has invalid length. Length must be 5 or 9");
+        Assert.Contains(NewValidator().Validate(new Person { Email = "mary@example.com and more" }).ValidationErrors,
+            error => error.Validator == "Email");
     }
 
     [Fact]

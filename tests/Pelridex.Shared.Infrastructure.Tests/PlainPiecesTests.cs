@@ -128,4 +128,25 @@ public class PlainPiecesTests
         Assert.Throws<InvalidOperationException>(() => new LocalMemoryQueue(name, (Action<int>)seen.Enqueue));
         Assert.Same(queue, LocalMemoryQueue.CreateQueueIfNotExist(name, (Action<int>)seen.Enqueue));
     }
+
+    [Fact]
+    public void LocalQueueOutlivesAFailingItemAndDisposeWaitsForTheItemInHand()
+    {
+        var seen = new ConcurrentQueue<int>();
+        using var started = new ManualResetEventSlim();
+        var queue = new LocalMemoryQueue(Guid.NewGuid().ToString(), (Action<int>)(number =>
+        {
+            if (number == 0) throw new InvalidOperationException();
+            started.Set();
+            Thread.Sleep(300);
+            seen.Enqueue(number);
+        }));
+
+        queue.Enqueue(0);
+        queue.Enqueue(1);
+        started.Wait(TimeSpan.FromSeconds(5));
+        queue.Dispose();
+
+        Assert.Equal(new[] { 1 }, seen);
+    }
 }

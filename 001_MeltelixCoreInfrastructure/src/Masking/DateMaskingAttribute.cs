@@ -13,14 +13,14 @@ namespace Meltelix.Core.Infrastructure.Masking
 
 		public override string Mask<T>(T value)
 		{
-			// Null passes the type check and parses to DateTime.MinValue.
+			// Null passes the type check, fails the parse and gives null.
 			if (value != null && value.GetType() != typeof(DateTime) && value.GetType() != typeof(DateTime?))
 				throw new NotSupportedException("Value must be DateTime type for date masking");
 
-			// The value goes through a culture-dependent string round trip, and a failed parse
-			// gives DateTime.MinValue.
-			DateTime.TryParse(Convert.ToString(value), out var stringValue);
-			var dtMasked = stringValue.ToShortDateString();
+			// The value goes through a culture-dependent string round trip.
+			var dtMasked = DateTime.TryParse(Convert.ToString(value), out var stringValue)
+				? stringValue.ToShortDateString()
+				: null;
 
 			if (string.IsNullOrWhiteSpace(dtMasked))
 				return dtMasked;

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Meltelix.Core.Infrastructure.Logging;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
+using System.Threading;
 
 namespace Meltelix.Core.Infrastructure.ObjectPool
 {
@@ -16,6 +17,8 @@ namespace Meltelix.Core.Infrastructure.ObjectPool
 
 		private readonly ConcurrentBag<T> _objectContainer;
 		private int _additionalInstances;
+		private int _activeInstances;
+		private readonly object _poolSizeLock = new object();
 		private readonly ILogger _logger;
 
 		public ObjectPool(Func<T> objectCreatorFactoryMethod, string poolContainerKey = null, int poolSize = 5)
@@ -42,7 +45,7 @@ namespace Meltelix.Core.Infrastructure.ObjectPool
 			_logger = ApplicationLoggerFactory.CreateLogger("ObjectPool");
 		}
 
-		public int ActiveInstances { get; private set; }
+		public int ActiveInstances => _activeInstances;
 		public int PoolSize => _poolSize;
 
 		public void ChangePoolSize(int poolSize)
@@ -63,8 +66,7 @@ namespace Meltelix.Core.Infrastructure.ObjectPool
 			else if (_objectCreatorFactoryMethod != null)
 				t = _objectCreatorFactoryMethod();
 
-			// ActiveInstances and _additionalInstances are plain counters without interlocking.
-			ActiveInstances++;
+			Interlocked.Increment(ref _activeInstances);
 			AdjustPoolSize();
 			return t;
 		}
@@ -73,15 +75,18 @@ namespace Meltelix.Core.Infrastructure.ObjectPool
 		{
 			// Growth needs three creations at or over capacity. Example: at size 5, the 5th, 6th
 			// and 7th creations grow it to 6.
-			if (ActiveInstances >= _poolSize)
-				_additionalInstances++;
-
-			// Growth stops at 25, but creation itself is never capped.
-			if (_additionalInstances >= 3 && _poolSize < _maxPoolSize)
+			lock (_poolSizeLock)
 			{
-				_poolSize++;
-				_additionalInstances = 0;
-				_logger.LogInformation($"Object pool size increased for {_poolContainerKey} to {_poolSize}");
+				if (ActiveInstances >= _poolSize)
+					_additionalInstances++;
+
+				// Growth stops at 25, but creation itself is never capped.
+				if (_additionalInstances >= 3 && _poolSize < _maxPoolSize)
+				{
+					_poolSize++;
+					_additionalInstances = 0;
+					_logger.LogInformation($"Object pool size increased for {_poolContainerKey} to {_poolSize}");
+				}
 			}
 		}
 
@@ -107,7 +112,7 @@ namespace Meltelix.Core.Infrastructure.ObjectPool
 				return;
 			}
 
-			ActiveInstances--;
+			Interlocked.Decrement(ref _activeInstances);
 
 			if (item is IDisposable disposableItem)
 				disposableItem.Dispose();
@@ -124,7 +129,7 @@ namespace Meltelix.Core.Infrastructure.ObjectPool
 
 			_objectContainer.Clear();
 			// Resets the count even though handed-out items may still be in use.
-			ActiveInstances = 0;
+			Interlocked.Exchange(ref _activeInstances, 0);
 		}
 	}
 }

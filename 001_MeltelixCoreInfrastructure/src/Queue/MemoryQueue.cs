@@ -25,6 +25,7 @@ namespace Meltelix.Core.Infrastructure.Queue
         private readonly ConcurrentQueue<object[]> _queue;
         private readonly CancellationTokenSource _cancellationTokenSource;
         private readonly ILogger _logger;
+        private bool _disposed;
 
         /// <summary>
         /// Queue names are unique across the process, so a second queue with a live name throws.
@@ -52,7 +53,11 @@ namespace Meltelix.Core.Infrastructure.Queue
         // Static method to create a queue if it does not exist
         public static MemoryQueue CreateQueueIfNotExist(string queueName, Delegate processor, int numberOfThreads = 1)
         {
-            return MemoryQueues.GetOrAdd(queueName, _ => new MemoryQueue(queueName, processor, numberOfThreads));
+            // The lock keeps two callers from building two queues for one new name.
+            lock (MemoryQueues)
+            {
+                return MemoryQueues.GetOrAdd(queueName, _ => new MemoryQueue(queueName, processor, numberOfThreads));
+            }
         }
 
         /// <summary>
@@ -145,8 +150,9 @@ namespace Meltelix.Core.Infrastructure.Queue
 
         private void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && !_disposed)
             {
+                _disposed = true;
                 // Cancel first so workers leave their loops, then WaitAll lets in-flight items
                 // finish before the token source is disposed.
                 _cancellationTokenSource.Cancel();

@@ -20,7 +20,7 @@ public static class HashHelperExtension
         // Random.Next excludes the upper bound, so with the defaults the salt is 6 to 11 bytes
         // long, never 12.
         int saltLength = new Random().Next(minSaltLength, maxSaltLength);
-        var rng = new RNGCryptoServiceProvider();
+        using var rng = new RNGCryptoServiceProvider();
         var saltBytes = new byte[saltLength];
         rng.GetBytes(saltBytes);
 
@@ -72,6 +72,7 @@ public static class HashHelperExtension
                 break;
         }
         var hash = hashing.ComputeHash(plainTextWithSaltBytes);
+        hashing.Dispose();
 
         // The salt is appended after the digest, so a verifier can take the fixed digest length
         // off the front and read the salt back from the rest.

@@ -188,10 +188,6 @@ public class SensitiveDataProtector : ISensitiveDataProtector
         return await _textSerializer.DeserializeAsync(payload, targetType, decryptionKey);
     }
 
-    /// <summary>
-    /// targetType is used only when no key exists. The keyed attempts call the overload without a
-    /// type.
-    /// </summary>
     public async Task<object> DeserializeAndUnprotect(string payload, Type targetType, Guid tenantId, int productId)
     {
         var key = await _keyProvider.GetLatestKeyAsync(tenantId, productId);
@@ -204,7 +200,7 @@ public class SensitiveDataProtector : ISensitiveDataProtector
         {
             try
             {
-                return await DeserializeAndUnprotect(payload, key.Key);
+                return await DeserializeAndUnprotect(payload, targetType, key.Key);
             }
             catch (SerializationException)
             {
@@ -240,8 +236,11 @@ public class SensitiveDataProtector : ISensitiveDataProtector
     public async Task<T> Protect<T>(T data, Guid tenantId, int productId)
         where T : class
     {
-        // Unlike the overload with an explicit key, this one has no null check, so a null data
-        // argument throws here.
+        if (data is null)
+        {
+            return null;
+        }
+
         var sensitiveAttribute = Attribute.GetCustomAttribute(data.GetType(),
             typeof(SensitiveAttribute)) as SensitiveAttribute;
         if (sensitiveAttribute == null)

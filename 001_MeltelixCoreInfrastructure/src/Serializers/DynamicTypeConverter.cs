@@ -68,6 +68,10 @@ public class DynamicTypeConverter : JsonConverter
         var jo = JObject.Load(reader);
 
         var target = Create(objectType, jo);
+        if (target == null)
+        {
+            return null;
+        }
 
         serializer.Populate(jo.CreateReader(), target);
         return target;

@@ -13,6 +13,7 @@ namespace Meltelix.Core.Infrastructure.Serializers;
 public class JsonTextSerializer : ITextSerializer
 {
    public static  PrivateSetterResolver PrivateSetterResolver = new PrivateSetterResolver();
+   private static readonly DataTypeSerializationBinder DataTypeSerializationBinder = new DataTypeSerializationBinder();
 
    private static readonly ConcurrentDictionary<string, SensitiveDataProtectionContractResolver> SensitiveDataProtectionContractResolvers = new ConcurrentDictionary<string, SensitiveDataProtectionContractResolver>();
    private static readonly ConcurrentDictionary<string, SensitiveDataUnProtectionContractResolver> SensitiveDataUnProtectionContractResolvers = new ConcurrentDictionary<string, SensitiveDataUnProtectionContractResolver>();
@@ -241,6 +242,7 @@ public class JsonTextSerializer : ITextSerializer
       {
          settings.TypeNameHandling = TypeNameHandling.All;
          settings.TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple;
+         settings.SerializationBinder = DataTypeSerializationBinder;
       }
       return settings;
    }
@@ -263,5 +265,36 @@ public class PrivateSetterResolver : DefaultContractResolver
       }
 
       return prop;
+   }
+}
+
+/// <summary>
+/// Binds only the type names that data carries: any type outside the .NET runtime's own assemblies,
+/// and from those only value types, strings, plain objects and collections. Generic arguments and
+/// array elements are checked the same way, and any other type name fails the deserialization.
+/// </summary>
+public class DataTypeSerializationBinder : DefaultSerializationBinder
+{
+   public override Type BindToType(string assemblyName, string typeName)
+   {
+      var type = base.BindToType(assemblyName, typeName);
+      if (!IsDataType(type))
+      {
+         throw new JsonSerializationException($"Type {type.FullName} is not allowed in a payload");
+      }
+
+      return type;
+   }
+
+   private static bool IsDataType(Type type)
+   {
+      if (type.HasElementType) return IsDataType(type.GetElementType());
+      if (type.IsGenericType && !type.GetGenericArguments().All(IsDataType)) return false;
+
+      var assemblyName = type.Assembly.GetName().Name ?? string.Empty;
+      var isRuntimeType = assemblyName == "mscorlib" || assemblyName == "netstandard" ||
+                          assemblyName.StartsWith("System") || assemblyName.StartsWith("Microsoft");
+      return !isRuntimeType || type.IsValueType || type == typeof(string) || type == typeof(object) ||
+             type.Namespace?.StartsWith("System.Collections") == true;
    }
 }

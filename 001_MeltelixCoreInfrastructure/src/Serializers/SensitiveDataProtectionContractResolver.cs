@@ -67,7 +67,7 @@ public class SensitiveDataProtectionContractResolver : DefaultContractResolver
             }
             else
             {
-               SetPropertyValue(jsonProperty.PropertyName, instance, sValue.SimpleEncryptWithPassword(_key));
+               SetPropertyValue(propInfo.Name, instance, sValue.SimpleEncryptWithPassword(_key));
                return true;
             }
          };

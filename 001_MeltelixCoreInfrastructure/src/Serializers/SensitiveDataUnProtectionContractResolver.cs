@@ -68,7 +68,7 @@ public class SensitiveDataUnProtectionContractResolver : DefaultContractResolver
             if (!string.IsNullOrWhiteSpace(targetProperty))
             {
                encryptedValue = instance.GetType().GetPropertyValueIfExist<string>(instance, targetProperty);
-               SetPropertyValue(jsonProperty.PropertyName, instance, null);
+               SetPropertyValue(propInfo.Name, instance, null);
             }
             else
             {
@@ -93,12 +93,12 @@ public class SensitiveDataUnProtectionContractResolver : DefaultContractResolver
                      break;
                   }
                }
-               SetPropertyValue(jsonProperty.PropertyName, instance, decryptedValue);
+               SetPropertyValue(propInfo.Name, instance, decryptedValue);
             }
             else if (_latestKey != null)
             {
                var decryptedValue = DecryptValue(encryptedValue);
-               SetPropertyValue(jsonProperty.PropertyName, instance, decryptedValue);
+               SetPropertyValue(propInfo.Name, instance, decryptedValue);
             }
 #pragma warning restore CA1031 // Do not catch general exception types
             return true;

@@ -6,7 +6,7 @@ namespace Meltelix.Core.Infrastructure.Validators
 {
     public class EmailValidator : RuleValidator<EmailValidator, Email>, IRuleValidator
     {
-        private readonly Regex _emailMatch = new Regex("[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\\.[a-zA-Z]{2,4}");
+        private readonly Regex _emailMatch = new Regex("^[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\\.[a-zA-Z]{2,4}$");
 
         internal EmailValidator()
         {

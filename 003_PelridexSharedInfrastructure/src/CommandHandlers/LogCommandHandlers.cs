@@ -140,11 +140,24 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
             }
             else
             {
-                var ctx = await _dbContextFactory.CreateDbContextAsync();
-                await using (ctx)
+                try
                 {
-                    await ctx.Troubleshoots.AddAsync(insert);
-                    await ctx.SaveChangesAsync();
+                    var ctx = await _dbContextFactory.CreateDbContextAsync();
+                    await using (ctx)
+                    {
+                        await ctx.Troubleshoots.AddAsync(insert);
+                        await ctx.SaveChangesAsync();
+                    }
+                }
+                catch (Exception)
+                {
+                    try
+                    {
+                        _logger.Log(command.LogLevel, command.Message);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }
