@@ -128,13 +128,7 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
                     }
                     catch (Exception)
                     {
-                        try
-                        {
-                            _logger.Log(command.LogLevel, command.Message);
-                        }
-                        catch (Exception)
-                        {
-                        }
+                        LogInsteadOfStoring(command);
                     }
                 }
             }
@@ -151,15 +145,23 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
                 }
                 catch (Exception)
                 {
-                    try
-                    {
-                        _logger.Log(command.LogLevel, command.Message);
-                    }
-                    catch (Exception)
-                    {
-                    }
+                    LogInsteadOfStoring(command);
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// When the troubleshoot table can't be written, the message goes to the application logger.
+    /// </summary>
+    private void LogInsteadOfStoring(AddLogCommand command)
+    {
+        try
+        {
+            _logger.Log(command.LogLevel, command.Message);
+        }
+        catch (Exception)
+        {
         }
     }
 
