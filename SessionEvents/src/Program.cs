@@ -40,13 +40,13 @@ static class Program
             }
 
             var when = ParseUtcTimestamp(ResolveArgValue(argv, "--when", "-w", "when"));
-            var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"PELRIDEX\events\session.jsonl");
+            var eventsFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"PELRIDEX\events\session.jsonl");
 
             string? installId = null;
             try { InstallId.TryGet(out installId); } catch { }
 
             var ts = when.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz");
-            var json = installId is { Length: > 0 }
+            var line = installId is { Length: > 0 }
                 ? $"{CapitalizeFirst(eventName)}|{target}|{ts}|{installId}{Environment.NewLine}"
                 : $"{CapitalizeFirst(eventName)}|{target}|{ts}{Environment.NewLine}";
 
@@ -63,14 +63,14 @@ static class Program
                     try
                     {
                         using var stream = new FileStream(
-                            root,
+                            eventsFilePath,
                             FileMode.Append,
                             FileAccess.Write,
                             FileShare.ReadWrite,
                             8192,
                             FileOptions.WriteThrough);
 
-                        var bytes = utf8NoBom.GetBytes(json);
+                        var bytes = utf8NoBom.GetBytes(line);
                         stream.Write(bytes, 0, bytes.Length);
                         stream.Flush(true);
                         break;
@@ -99,10 +99,10 @@ static class Program
     {
         try
         {
-            var p = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                                 "PELRIDEX_SessionEvt_shim.log");
+            var logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+                                       "PELRIDEX_SessionEvt_shim.log");
             var msg = $"[{DateTime.UtcNow:O}] args=[{string.Join(",", args ?? Array.Empty<string>())}]\n{text}\n{Environment.NewLine}";
-            File.AppendAllText(p, msg);
+            File.AppendAllText(logPath, msg);
         }
         catch {}
     }
