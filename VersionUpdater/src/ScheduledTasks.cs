@@ -14,8 +14,8 @@ internal static class ScheduledTasks
     {
         var folder = Path.GetFullPath(GlobalData.Adp);
         using var task = TaskService.Instance.AddTask(
-            ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.Item2.Value}",
-            new LogonTrigger { UserId = GlobalData.CurrentUser.Item1 },
+            ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.UserId.Value}",
+            new LogonTrigger { UserId = GlobalData.CurrentUser.UserName },
             new ExecAction(Path.Combine(folder, GlobalData.PelridexProcessName + ".exe"), null, folder));
         task.Run();
         return System.Threading.Tasks.Task.CompletedTask;

@@ -55,13 +55,13 @@ internal class SessionTaskScheduler
     {
         try
         {
-            using var task = Microsoft.Win32.TaskScheduler.TaskService.Instance.FindTask(ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.Item2.Value}", true);
+            using var task = Microsoft.Win32.TaskScheduler.TaskService.Instance.FindTask(ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.UserId.Value}", true);
             // The existing task is run again at most 10 times in a row; on the 11th attempt the
             // count is reset and the task is registered again.
             if (!(task is null) && _sessionCheckFailedCount < 10)
             {
                 _sessionCheckFailedCount++;
-                _logger.LogTroubleshoot($"Run {ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.Item2.Value}"}", nameof(RegisterScheduledTaskAsync), nameof(SessionTaskScheduler), commandBus: _logCommandBus);
+                _logger.LogTroubleshoot($"Run {ProcessInfo.ConfigFileName + $"_{GlobalData.CurrentUser.UserId.Value}"}", nameof(RegisterScheduledTaskAsync), nameof(SessionTaskScheduler), commandBus: _logCommandBus);
 
                 task.Run();
                 _hasFirstRound = true;
@@ -88,7 +88,7 @@ internal class SessionTaskScheduler
         var lstProcessUser = new List<string>();
         if (runningProcess.Length == 0)
         {
-            ApplicationLoggerFactory.CreateLogger("TaskScheduleWorker").LogTroubleshoot($"This is not ran in context of {GlobalData.CurrentUser.Item1}", null, null, null, false);
+            ApplicationLoggerFactory.CreateLogger("TaskScheduleWorker").LogTroubleshoot($"This is not ran in context of {GlobalData.CurrentUser.UserName}", null, null, null, false);
         }
         else
         {
@@ -104,7 +104,7 @@ internal class SessionTaskScheduler
 
         // Returns false when no process was found or no process owner could be read, because the
         // list is then empty.
-        if (!lstProcessUser.Any(x => x == GlobalData.CurrentUser.Item1))
+        if (!lstProcessUser.Any(x => x == GlobalData.CurrentUser.UserName))
         {
             return false;
         }
@@ -113,7 +113,7 @@ internal class SessionTaskScheduler
         foreach (var processUser in lstProcessUser)
         {
             index++;
-            ApplicationLoggerFactory.CreateLogger("TaskScheduleWorker").LogTroubleshoot($"Index: {index}, Context: {processUser} when processing {GlobalData.CurrentUser.Item1}", null, null, null, false);
+            ApplicationLoggerFactory.CreateLogger("TaskScheduleWorker").LogTroubleshoot($"Index: {index}, Context: {processUser} when processing {GlobalData.CurrentUser.UserName}", null, null, null, false);
         }
         return true;
     }

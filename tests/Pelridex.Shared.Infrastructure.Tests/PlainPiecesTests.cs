@@ -110,7 +110,7 @@ public class PlainPiecesTests
 
         Assert.Equal(Environment.UserName, ProcessInfoProvider.GetUsername(sessionId, false));
         Assert.Equal($"{Environment.MachineName}\\{Environment.UserName}", ProcessInfoProvider.GetUsername(sessionId), ignoreCase: true);
-        Assert.Equal(Environment.UserName, GlobalData.CurrentUser.Item1);
+        Assert.Equal(Environment.UserName, GlobalData.CurrentUser.UserName);
     }
 
     [Fact]

@@ -91,7 +91,7 @@ public class UpdaterTests(StandInServer server) : IClassFixture<StandInServer>
             Assert.Equal(1, started);
             Assert.Single(Process.GetProcessesByName(appName));
             Assert.True(SessionTaskScheduler.CheckPelridexProcessUsers());
-            Assert.NotNull(Microsoft.Win32.TaskScheduler.TaskService.Instance.FindTask($"{ProcessInfo.ConfigFileName}_{GlobalData.CurrentUser.Item2.Value}"));
+            Assert.NotNull(Microsoft.Win32.TaskScheduler.TaskService.Instance.FindTask($"{ProcessInfo.ConfigFileName}_{GlobalData.CurrentUser.UserId.Value}"));
         }
         finally
         {

@@ -102,12 +102,12 @@ namespace Pelridex.Shared.Infrastructure
         {
             for (int cnt = 0; cnt < numberOfThreads; cnt++)
             {
-                var newTask = Task.Run(new Func<Task>(ProcesQueueRunner), _tokenSource.Token);
+                var newTask = Task.Run(new Func<Task>(ProcessQueueRunner), _tokenSource.Token);
                 _allTasks.Add(newTask);
             }
         }
 
-        private async Task ProcesQueueRunner(CancellationToken ctSource)
+        private async Task ProcessQueueRunner(CancellationToken ctSource)
         {
             while (!ctSource.IsCancellationRequested)
             {
@@ -161,17 +161,17 @@ namespace Pelridex.Shared.Infrastructure
             _tokenSource.Dispose();
             // This queue's name is found by reference comparison, so only this instance's registry
             // entry is removed.
-            AllLocalQueues.TryRemove(AllLocalQueues.Keys.FirstOrDefault(ChkCallingDispose), out _);
+            AllLocalQueues.TryRemove(AllLocalQueues.Keys.FirstOrDefault(IsThisQueue), out _);
         }
 
-        private Task ProcesQueueRunner()
+        private Task ProcessQueueRunner()
         {
-            return ProcesQueueRunner(_tokenSource.Token);
+            return ProcessQueueRunner(_tokenSource.Token);
         }
 
-        private bool ChkCallingDispose(string val)
+        private bool IsThisQueue(string queueName)
         {
-            return AllLocalQueues[val] == this;
+            return AllLocalQueues[queueName] == this;
         }
     }
 }

@@ -67,12 +67,12 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
                 {
                     // Lookup and insert are separate steps with no lock, so two concurrent
                     // handlers can both miss and insert the same hash twice.
-                    var existingProp = await ctx.Logs.FirstOrDefaultAsync(e => e.HashKey == hashKey);
-                    if (existingProp != null)
+                    var existingEntry = await ctx.Logs.FirstOrDefaultAsync(e => e.HashKey == hashKey);
+                    if (existingEntry != null)
                     {
-                        existingProp.Count += 1;
-                        existingProp.LastOccurredAt = DateTime.UtcNow;
-                        ctx.Logs.Update(existingProp);
+                        existingEntry.Count += 1;
+                        existingEntry.LastOccurredAt = DateTime.UtcNow;
+                        ctx.Logs.Update(existingEntry);
                         await ctx.SaveChangesAsync();
                     }
                     else
@@ -110,12 +110,12 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
                         var ctx = await _dbContextFactory.CreateDbContextAsync();
                         await using (ctx)
                         {
-                            var existingProp = await ctx.Troubleshoots.FirstOrDefaultAsync(e => e.HashKey == hashKey);
-                            if (existingProp != null)
+                            var existingEntry = await ctx.Troubleshoots.FirstOrDefaultAsync(e => e.HashKey == hashKey);
+                            if (existingEntry != null)
                             {
-                                existingProp.Count += 1;
-                                existingProp.LastOccurredAt = DateTime.UtcNow;
-                                ctx.Troubleshoots.Update(existingProp);
+                                existingEntry.Count += 1;
+                                existingEntry.LastOccurredAt = DateTime.UtcNow;
+                                ctx.Troubleshoots.Update(existingEntry);
                                 await ctx.SaveChangesAsync();
                             }
                             else

@@ -6,10 +6,10 @@ namespace Pelridex.Shared.Infrastructure;
 public interface ITransTokenProvider
 {
     /// <summary>
-    /// Returns a token and an error flag, and callers check the flag first. With forceRefresh a new
-    /// token is fetched.
+    /// Returns a token and whether it came from the cache; a failed request throws. With
+    /// forceRefresh a new token is fetched.
     /// </summary>
-    Task<(string accessToken, bool error)> GetTokenAsync(
+    Task<(string accessToken, bool fromCache)> GetTokenAsync(
         bool forceRefresh = false,
         CancellationToken ct = default
         );

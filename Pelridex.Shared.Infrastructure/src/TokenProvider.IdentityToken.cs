@@ -9,12 +9,12 @@ public partial class TokenProvider
 	private static DiscoveryDocumentResponse _discoveryDocument;
 
 	/// <summary>
-	/// Gets the active secret through DoWork, then the identity token from the token server with the
+	/// Gets the active secret, then the identity token from the token server with the
 	/// subscription's client id and secret, and keeps it with its expiry.
 	/// </summary>
 	private async Task<string> RequestIdentityToken()
 	{
-		var activeSecret = await DoWork();
+		var activeSecret = await GetActiveSecret();
 		if (activeSecret == null)
 		{
 			return null;
@@ -22,7 +22,7 @@ public partial class TokenProvider
 
 		if (_discoveryDocument == null)
 		{
-			var discovery = await TokenServerClient.GetDiscoveryDocumentAsync(Config.Rv("TokenServerUrl"));
+			var discovery = await TokenServerClient.GetDiscoveryDocumentAsync(Config.ReadValue("TokenServerUrl"));
 			if (discovery.IsError)
 			{
 				_logger.LogException($"Token server discovery failed: {discovery.Error}", null, _controllerName, nameof(RequestIdentityToken), _logCommandBus, true);

@@ -30,11 +30,11 @@ public partial class TokenProvider : ITokenProvider
 	private static string _authenticationSecretCode;
 	private static string _applicationActiveSecret;
 	private string _secretCode;
-	private const int _remummerationStaggerCount = 120;
+	private const int _discoveryStaggerCount = 120;
 	private const int _transportTokenBufferExpirySeconds = 20;
-	private const int _initialRemunerationDelayMs = 200;
-	private const int _remummerationMaxAttempts = 3;
-	private const int _remummerationRetryDelayMs = 1000;
+	private const int _initialDiscoveryDelayMs = 200;
+	private const int _discoveryMaxAttempts = 3;
+	private const int _discoveryRetryDelayMs = 1000;
 
 	private static readonly ConcurrentDictionary<string, bool> _refreshTransportTokenLocks =
 		new ConcurrentDictionary<string, bool>();
@@ -151,7 +151,7 @@ public partial class TokenProvider : ITokenProvider
 		LoggerExtension.LogTroubleshoot(_logger, $"DiscoverToken: Get Discover Token Pool {GlobalData.BU}secret/discover/{GlobalData.Tid}/{GlobalData.Pid}/{GlobalData.Eid}/{GlobalData.Mid}", _controllerName, nameof(DiscoverToken), _logCommandBus);
 		// Up to 3 attempts, with a 1000 ms pause after each failed one, including the last. If
 		// every attempt fails, or the device goes offline, _secretCode keeps its previous value.
-		for (int i = 0; i < _remummerationMaxAttempts; i++)
+		for (int i = 0; i < _discoveryMaxAttempts; i++)
 		{
 			if (!Internet.IsConnected()) break;
 			try
@@ -172,20 +172,20 @@ public partial class TokenProvider : ITokenProvider
 			{
 				// Only the exception from the final attempt is logged, so transient failures stay
 				// quiet.
-				if (i >= _remummerationMaxAttempts - 1)
-					_logger.LogException($"Application Backup Retry Failed ({_remummerationMaxAttempts} Times)", ex, _controllerName, nameof(DiscoverToken), _logCommandBus, true);
+				if (i >= _discoveryMaxAttempts - 1)
+					_logger.LogException($"Application Backup Retry Failed ({_discoveryMaxAttempts} Times)", ex, _controllerName, nameof(DiscoverToken), _logCommandBus, true);
 			}
-			await Task.Delay(_remummerationRetryDelayMs);
+			await Task.Delay(_discoveryRetryDelayMs);
 		}
 	}
 
-	private async Task<string> DoWork()
+	private async Task<string> GetActiveSecret()
 	{
 		// Once a secret has been built and Eid is set, it is reused without touching the network
 		// or the database.
 		if (!string.IsNullOrWhiteSpace(_applicationActiveSecret) && GlobalData.Eid != default)
 		{
-			_logger.LogTroubleshoot($"Reusing Active Secret, Eid : {GlobalData.Eid}", _controllerName, nameof(DoWork), _logCommandBus);
+			_logger.LogTroubleshoot($"Reusing Active Secret, Eid : {GlobalData.Eid}", _controllerName, nameof(GetActiveSecret), _logCommandBus);
 			return _applicationActiveSecret;
 		}
 		// A subscription that is complete in memory skips the backend call entirely.
@@ -200,7 +200,7 @@ public partial class TokenProvider : ITokenProvider
 		if (discoveryResponse.StatusCode == System.Net.HttpStatusCode.BadRequest)
 		{
 			_logger.LogException($"Application Backup Failed for Tid : {GlobalData.Tid}, {GlobalData.Pid}, {GlobalData.Eid}, {GlobalData.Mid}", null,
-				_controllerName, nameof(DoWork), _logCommandBus, true);
+				_controllerName, nameof(GetActiveSecret), _logCommandBus, true);
 			return null;
 		}
 
@@ -212,11 +212,11 @@ public partial class TokenProvider : ITokenProvider
 		var dto = json.ToObject<TenantViewModel>();
 		if (dto == null)
 		{
-			_logger.LogException("Secret Decoding Failed", null, _controllerName, nameof(DoWork), _logCommandBus, true);
+			_logger.LogException("Secret Decoding Failed", null, _controllerName, nameof(GetActiveSecret), _logCommandBus, true);
 			return null;
 		}
-		_logger.LogTroubleshoot($"Decoded Active Secret, Tenant:{dto.TenantName}, ClientId:{dto.ClientId}", _controllerName, nameof(DoWork), _logCommandBus);
-		await SaveSecretAnonymously(dto);
+		_logger.LogTroubleshoot($"Decoded Active Secret, Tenant:{dto.TenantName}, ClientId:{dto.ClientId}", _controllerName, nameof(GetActiveSecret), _logCommandBus);
+		await SaveSubscription(dto);
 		return IssueAccessToken(dto.TenantName, dto.ProductName);
 	}
 
@@ -234,7 +234,7 @@ public partial class TokenProvider : ITokenProvider
 		return GlobalData.Eid != default;
 	}
 
-	private async Task SaveSecretAnonymously(TenantViewModel tenant)
+	private async Task SaveSubscription(TenantViewModel tenant)
 	{
 		await using var dbContext = await _dbContextFactory.CreateDbContextAsync();
 		// A subscription row is keyed by Tid, Eid and Mid, so a device has at most one row per
@@ -250,8 +250,8 @@ public partial class TokenProvider : ITokenProvider
 				Mid = GlobalData.Mid,
 				EffectiveFrom = DateTime.UtcNow
 			};
-		LoggerExtension.LogTroubleshoot(_logger, DescribeSubscription(entity), _controllerName, nameof(DoWork), _logCommandBus);
-		LoggerExtension.LogTroubleshoot(_logger, $"Tenant:{tenant.TenantName}, Product:{tenant.ProductName}, ClientId:{tenant.ClientId}", _controllerName, nameof(DoWork), _logCommandBus);
+		LoggerExtension.LogTroubleshoot(_logger, DescribeSubscription(entity), _controllerName, nameof(GetActiveSecret), _logCommandBus);
+		LoggerExtension.LogTroubleshoot(_logger, $"Tenant:{tenant.TenantName}, Product:{tenant.ProductName}, ClientId:{tenant.ClientId}", _controllerName, nameof(GetActiveSecret), _logCommandBus);
 		// Tenant values are copied only into a new row. An existing row keeps its stored values,
 		// and those are loaded into GlobalData.
 		if (isNew)
@@ -276,7 +276,7 @@ public partial class TokenProvider : ITokenProvider
 		}
 
 		await dbContext.SaveChangesAsync();
-		LoggerExtension.LogTroubleshoot(_logger, DescribeSubscription(entity), _controllerName, nameof(DoWork), _logCommandBus);
+		LoggerExtension.LogTroubleshoot(_logger, DescribeSubscription(entity), _controllerName, nameof(GetActiveSecret), _logCommandBus);
 	}
 
 	private static string DescribeSubscription(AssetSubscriptionEntity entity)

@@ -36,7 +36,7 @@ public class IpProvider
 
             // Connecting a UDP socket sends no packets. It only picks a route, so LocalEndPoint
             // then holds the address of the interface used to reach the internet.
-            socket.Connect(Config.Rv("RouteProbeAddress") ?? "8.8.8.8", 65530);
+            socket.Connect(Config.ReadValue("RouteProbeAddress") ?? "8.8.8.8", 65530);
             return socket.LocalEndPoint is not IPEndPoint endPoint ? null : endPoint.Address.ToString();
         }
         catch (Exception)
@@ -84,7 +84,7 @@ public class IpProvider
     /// </summary>
     private static List<string> GetIpServices()
     {
-        var configured = Config.Rv("IpServices");
+        var configured = Config.ReadValue("IpServices");
         if (!string.IsNullOrWhiteSpace(configured))
             return configured.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
 

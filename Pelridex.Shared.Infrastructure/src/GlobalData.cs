@@ -25,7 +25,7 @@ public static class GlobalData
     /// The user name as the session query gives it, and the user's id as text (the SID on Windows,
     /// the uid elsewhere).
     /// </summary>
-    public static readonly (string, Lazy<string>) CurrentUser = (
+    public static readonly (string UserName, Lazy<string> UserId) CurrentUser = (
         ProcessInfoProvider.GetUsername(Process.GetCurrentProcess().SessionId, false),
         new Lazy<string>(() => OperatingSystem.IsWindows()
             ? WindowsIdentity.GetCurrent().User?.Value

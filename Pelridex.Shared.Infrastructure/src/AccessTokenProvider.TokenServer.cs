@@ -38,7 +38,7 @@ public sealed partial class AccessTokenProvider
     {
         if (_defaultConfig == null)
         {
-            var discovery = await _httpClient.GetDiscoveryDocumentAsync(Config.Rv("TokenServerUrl"), ct);
+            var discovery = await _httpClient.GetDiscoveryDocumentAsync(Config.ReadValue("TokenServerUrl"), ct);
             if (discovery.IsError)
             {
                 _hostConnection.RecordFailure();

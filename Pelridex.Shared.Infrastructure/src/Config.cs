@@ -3,7 +3,7 @@ using Microsoft.Extensions.Configuration;
 namespace Pelridex.Shared.Infrastructure;
 
 /// <summary>
-/// Reads the program's settings: Load fills GlobalData and ProcessInfo from their sections, Rv reads one value.
+/// Reads the program's settings: Load fills GlobalData and ProcessInfo from their sections, ReadValue reads one value.
 /// </summary>
 public static class Config
 {
@@ -36,7 +36,7 @@ public static class Config
     /// <summary>
     /// The value of a top-level setting, or null when it is not set.
     /// </summary>
-    public static string Rv(string key) => _configuration?[key];
+    public static string ReadValue(string key) => _configuration?[key];
 }
 
 public static class Settings
@@ -44,5 +44,5 @@ public static class Settings
     /// <summary>
     /// Base address of the log server, ending with "/".
     /// </summary>
-    public static string API_URI => Config.Rv(nameof(API_URI));
+    public static string API_URI => Config.ReadValue(nameof(API_URI));
 }

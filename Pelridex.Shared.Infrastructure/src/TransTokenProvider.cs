@@ -26,22 +26,22 @@ public sealed class TransTokenProvider : ITransTokenProvider
     {
         _httpClientFactory = httpClientFactory;
         _logCommandBus = logCommandBus;
-        _url = Config.Rv("TransTokenUrl");
+        _url = Config.ReadValue("TransTokenUrl");
         _logger = ApplicationLoggerFactory.CreateLogger<TransTokenProvider>();
     }
 
-    public async Task<(string accessToken, bool error)> GetTokenAsync(bool forceRefresh = false,
+    public async Task<(string accessToken, bool fromCache)> GetTokenAsync(bool forceRefresh = false,
         CancellationToken ct = default)
     {
         // The linked source ends the call when either the caller cancels or 120 seconds pass, and
         // that same limit also covers the wait for the mutex.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
         linked.CancelAfter(TimeSpan.FromSeconds(TimeoutSeconds));
-        var _token = linked.Token;
+        var cancellationToken = linked.Token;
 
         // The gate admits one caller at a time, so concurrent misses produce one request and later
         // callers see the stored token.
-        await _mutex.WaitAsync(_token).ConfigureAwait(false);
+        await _mutex.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             var cached = _cachedToken;
@@ -58,9 +58,9 @@ public sealed class TransTokenProvider : ITransTokenProvider
 
             try
             {
-                var response = await _httpClientFactory.CreateClient().PostAsync(_url, null, _token)
+                var response = await _httpClientFactory.CreateClient().PostAsync(_url, null, cancellationToken)
                     .ConfigureAwait(false);
-                var raw = await response.Content.ReadAsStringAsync(_token).ConfigureAwait(false);
+                var raw = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
 
                 if (!response.IsSuccessStatusCode)
                 {

@@ -16,7 +16,7 @@ namespace Pelridex.Shared.Infrastructure.Models
             Id = Guid.NewGuid();
             TimeZone = TimeZoneInfo.Local.StandardName;
             ComputerName = Environment.MachineName;
-            LoggedInUser = GlobalData.CurrentUser.Item1;
+            LoggedInUser = GlobalData.CurrentUser.UserName;
             IpAddress = IpProvider.GetIpAddress();
             EmployeeId = GlobalData.Eid;
             MachineId = GlobalData.Mid;
