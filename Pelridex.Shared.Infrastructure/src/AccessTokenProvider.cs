@@ -92,7 +92,7 @@ public sealed partial class AccessTokenProvider : IAccessTokenProvider
 
         // While the host connection reports an interruption, no fetch is tried at all; the caller
         // gets the cached token if still unexpired, otherwise null, even when forceRefresh is set.
-        if (_hostConnection.akd)
+        if (_hostConnection.IsInterrupted)
         {
             _logger.LogTroubleshoot(
                 "Host connection is interrupted, using the cached token",

@@ -38,8 +38,7 @@ namespace Meltelix.Core.Infrastructure.Logging
 		public void Dispose()
 		{
 			_timer.Stop();
-			// Event id 20 marks timing entries.
-			_logger.LogInformation(20, "{BlockName} - Time: {ElapsedTime} ms, StartTime {StartTime} EndTime {EndTime}",
+			_logger.LogInformation(EventIdConstants.PerformanceLog, "{BlockName} - Time: {ElapsedTime} ms, StartTime {StartTime} EndTime {EndTime}",
 				_codeBlockIdentifier, _timer.ElapsedMilliseconds, _startTime, DateTime.UtcNow);
 		}
 	}

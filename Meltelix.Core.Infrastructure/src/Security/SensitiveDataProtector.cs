@@ -337,13 +337,13 @@ public class SensitiveDataProtector : ISensitiveDataProtector
 
         // Mirrors Protect: the contract resolver decrypts the members during serialization, and
         // the result is a new instance.
-        var encryptedData = JsonConvert.SerializeObject(data, Formatting.None,
+        var unprotectedData = JsonConvert.SerializeObject(data, Formatting.None,
             new JsonSerializerSettings()
             {
                 ContractResolver = JsonTextSerializer.GetDataUnProtectorContractResolver(decryptionKey)
             });
 
-        var unprotectedOutput = JsonConvert.DeserializeObject(encryptedData, data.GetType());
+        var unprotectedOutput = JsonConvert.DeserializeObject(unprotectedData, data.GetType());
 
         return Task.FromResult((T)unprotectedOutput);
     }

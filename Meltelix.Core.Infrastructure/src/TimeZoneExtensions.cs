@@ -35,11 +35,9 @@ public static class TimeZoneExtensions
     public static DateTime AsTimeZone(this DateTime value, string timeZone, int timeZoneOffset = 0)
     {
         ThrowException.IfNullOrWhiteSpace(timeZone);
-        var t = DateTime
+        return DateTime
             .SpecifyKind(value, DateTimeKind.Unspecified)
             .CopyToAnotherTimeZoneUtc(timeZone, timeZoneOffset)
             .ToTimeZone(timeZone, timeZoneOffset);
-
-        return t;
     }
 }

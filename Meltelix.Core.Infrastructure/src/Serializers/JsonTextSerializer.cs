@@ -55,11 +55,11 @@ public class JsonTextSerializer : ITextSerializer
          return Serialize(data, shouldConsiderDotNetType);
       }
 
-      var key = GetDataProtectorContractResolver(encryptionKey);
+      var contractResolver = GetDataProtectorContractResolver(encryptionKey);
 
       var settings = new JsonSerializerSettings
       {
-         ContractResolver = key
+         ContractResolver = contractResolver
       };
 
       if (shouldConsiderDotNetType)
@@ -81,11 +81,11 @@ public class JsonTextSerializer : ITextSerializer
 
       return await Task.Run(() =>
       {
-         var key = GetDataProtectorContractResolver(encryptionKey);
+         var contractResolver = GetDataProtectorContractResolver(encryptionKey);
 
          var settings = new JsonSerializerSettings
          {
-            ContractResolver = key
+            ContractResolver = contractResolver
          };
 
          if (shouldConsiderDotNetType)
@@ -105,7 +105,7 @@ public class JsonTextSerializer : ITextSerializer
       {
          using (var reader = new JsonTextReader(new StringReader(payload)))
          {
-            obj = JsonSerializer.Create(GetSerializer(shouldConsiderDotNetType)).Deserialize(reader);
+            obj = JsonSerializer.Create(GetSerializerSettings(shouldConsiderDotNetType)).Deserialize(reader);
          }
       }
       catch (Exception ex) when (ex is JsonReaderException ||
@@ -124,7 +124,7 @@ public class JsonTextSerializer : ITextSerializer
       {
          using (var reader = new JsonTextReader(new StringReader(payload)))
          {
-            obj = JsonSerializer.Create(GetSerializer(shouldConsiderDotNetType)).Deserialize(reader);
+            obj = JsonSerializer.Create(GetSerializerSettings(shouldConsiderDotNetType)).Deserialize(reader);
          }
       }
       catch (Exception ex) when (ex is JsonReaderException ||
@@ -138,7 +138,6 @@ public class JsonTextSerializer : ITextSerializer
 
    public T Deserialize<T>(string payload, string decryptionKey = null, bool shouldConsiderDotNetType = true)
    {
-      var scAttribute = (SensitiveAttribute)Attribute.GetCustomAttribute(typeof(T), typeof(SensitiveAttribute), shouldConsiderDotNetType);
       T obj;
       try
       {
@@ -167,13 +166,13 @@ public class JsonTextSerializer : ITextSerializer
    {
       try
       {
-         var serializer = GetSerializer(shouldConsiderDotNetType);
+         var settings = GetSerializerSettings(shouldConsiderDotNetType);
          if (!shouldConsiderDotNetType)
          {
-            serializer.Converters.Add(new DynamicTypeConverter());
+            settings.Converters.Add(new DynamicTypeConverter());
          }
 
-         var obj = JsonConvert.DeserializeObject(payload, targetType, serializer);
+         var obj = JsonConvert.DeserializeObject(payload, targetType, settings);
 
 
          return Unprotect(decryptionKey, obj);
@@ -203,18 +202,18 @@ public class JsonTextSerializer : ITextSerializer
       //we do this extra deserialization for sensitive data attribute !!!=>
       try
       {
-         var key = GetDataUnProtectorContractResolver(decryptionKey);
+         var contractResolver = GetDataUnProtectorContractResolver(decryptionKey);
 
          //serialize with default, then deserialize with jsonpropertyname
          var settings = new JsonSerializerSettings
          {
-            ContractResolver = key,
+            ContractResolver = contractResolver,
             TypeNameHandling = TypeNameHandling.All,
             TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple
          };
          var newPayload = JsonConvert.SerializeObject(data, Formatting.None, settings);
-         var uprotectedObj = JsonConvert.DeserializeObject(newPayload, settings);
-         return uprotectedObj;
+         var unprotectedObj = JsonConvert.DeserializeObject(newPayload, settings);
+         return unprotectedObj;
       }
       catch (Exception ex) when (ex is JsonReaderException ||
                                  ex is JsonSerializationException)
@@ -231,7 +230,7 @@ public class JsonTextSerializer : ITextSerializer
 
 
 
-   private JsonSerializerSettings GetSerializer(bool shouldConsiderDotNetType)
+   private JsonSerializerSettings GetSerializerSettings(bool shouldConsiderDotNetType)
    {
       var settings = new JsonSerializerSettings
       {

@@ -105,7 +105,7 @@ public static class ReflectionExtensions
     {
         var typeConverter = TypeDescriptor.GetConverter(typeof(T));
 
-        if (typeConverter.CanConvertFrom(typeof(string)) == true)
+        if (typeConverter.CanConvertFrom(typeof(string)))
         {
             value = (T) typeConverter.ConvertFrom(stringToConvert);
             return true;
@@ -219,8 +219,7 @@ public static class ReflectionExtensions
             throw new InvalidOperationException($"Field {fieldName} not found in Type {type}");
         }
 
-        var src1 = fieldInfo.GetValue(src);
-        return (T) src1;
+        return (T) fieldInfo.GetValue(src);
     }
 
     public static T GetPropertyValue<T>(this Type type, object src, string propertyName)
@@ -232,8 +231,7 @@ public static class ReflectionExtensions
             throw new InvalidOperationException($"Property {propertyName} not found in Type {type}");
         }
 
-        var src1 = propInfo.GetValue(src);
-        return (T) src1;
+        return (T) propInfo.GetValue(src);
     }
 
     /// <summary>
@@ -248,8 +246,7 @@ public static class ReflectionExtensions
             return default(T);
         }
 
-        var src1 = propInfo.GetValue(src);
-        return (T) src1;
+        return (T) propInfo.GetValue(src);
     }
 
     public static object GetPropertyValueIfExist(this Type type, object src, string propertyName)
@@ -261,8 +258,7 @@ public static class ReflectionExtensions
             return null;
         }
 
-        var src1 = propInfo.GetValue(src);
-        return src1;
+        return propInfo.GetValue(src);
     }
 
     public static void SetFieldValue(this Type type, object target, string fieldName, object fieldValue)

@@ -12,35 +12,35 @@ public class CypherHelper
    public static string Encrypt(string value, int lowerCaseCypher, int upperCaseCypher,
       int numericCypher)
    {
-      var c = value.ToCharArray();
-      for (var i = 0; i < c.Length; i++)
+      var characters = value.ToCharArray();
+      for (var i = 0; i < characters.Length; i++)
       {
-         var w = c[i];
-         if (!char.IsLetterOrDigit(w))
+         var character = characters[i];
+         if (!char.IsLetterOrDigit(character))
          {
-            c[i] = w;
+            characters[i] = character;
             continue;
          }
 
-         var x = ShiftLowerCaseLetter(w, lowerCaseCypher);
-         if (x != default(char))
+         var shifted = ShiftLowerCaseLetter(character, lowerCaseCypher);
+         if (shifted != default(char))
          {
-            c[i] = x;
+            characters[i] = shifted;
             continue;
          }
 
-         x = ShiftUpperCaseLetter(w, upperCaseCypher);
-         if (x != default(char))
+         shifted = ShiftUpperCaseLetter(character, upperCaseCypher);
+         if (shifted != default(char))
          {
-            c[i] = x;
+            characters[i] = shifted;
             continue;
          }
 
-         x = ShiftNumeric(w, numericCypher);
-         if (x != default(char)) c[i] = x;
+         shifted = ShiftNumeric(character, numericCypher);
+         if (shifted != default(char)) characters[i] = shifted;
       }
 
-      return new string(c);
+      return new string(characters);
    }
 
    public static string Decrypt(string value, int lowerCaseCypher, int upperCaseCypher,

@@ -93,8 +93,8 @@ public class SensitiveDataProtectionContractResolver : DefaultContractResolver
       {
          var backingFieldName = $"<{targetProperty}>k__BackingField";
 
-         var pInfo = instanceType.GetField(backingFieldName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-         if (pInfo != null)
+         var fieldInfo = instanceType.GetField(backingFieldName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+         if (fieldInfo != null)
          {
             instanceType.SetFieldValue(instance, backingFieldName, stringValue);
          }

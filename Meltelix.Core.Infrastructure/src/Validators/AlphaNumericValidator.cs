@@ -12,7 +12,7 @@ namespace Meltelix.Core.Infrastructure.Validators
         public bool AllowSpace { get; }
 
         private readonly Regex _alphaNumericMatch = new Regex("^[0-9A-Za-z]+$");
-        private readonly Regex _alphabaNumericWithSpaceMatch = new Regex("^[0-9A-Za-z ]+$");
+        private readonly Regex _alphaNumericWithSpaceMatch = new Regex("^[0-9A-Za-z ]+$");
 
         internal AlphaNumericValidator()
         {
@@ -51,7 +51,7 @@ namespace Meltelix.Core.Infrastructure.Validators
             // With AllowSpace, "Unit 4B" passes. Without it, only "Unit4B" does.
             if (AllowSpace)
             {
-                if (_alphabaNumericWithSpaceMatch.Match(valueString).Success)
+                if (_alphaNumericWithSpaceMatch.Match(valueString).Success)
                 {
                     return new RuleResult();
                 }

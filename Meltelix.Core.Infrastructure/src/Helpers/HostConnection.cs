@@ -20,7 +20,7 @@ namespace Meltelix.Core.Infrastructure.Helpers
 		/// <summary>
 		/// True while the connection is interrupted.
 		/// </summary>
-		public bool akd => _interruptedUntil > DateTime.UtcNow;
+		public bool IsInterrupted => _interruptedUntil > DateTime.UtcNow;
 
 		public void RecordFailure()
 		{

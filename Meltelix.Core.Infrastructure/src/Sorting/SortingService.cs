@@ -57,12 +57,12 @@ public static class SortingService
             {
                 // use delta to set new order
                 entityForPositioningList.ForEach(
-                    currentInvestmentPlan =>
+                    currentItem =>
                     {
-                        currentInvestmentPlan.SortOrder =
-                            (currentInvestmentPlan.SortOrder == currentPosition)
+                        currentItem.SortOrder =
+                            (currentItem.SortOrder == currentPosition)
                                 ? newPosition
-                                : currentInvestmentPlan.SortOrder + 1;
+                                : currentItem.SortOrder + 1;
                     });
 
                 return sortableList.OrderBy(x => x.SortOrder).ToList();

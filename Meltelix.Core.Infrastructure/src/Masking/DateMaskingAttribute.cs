@@ -18,8 +18,8 @@ namespace Meltelix.Core.Infrastructure.Masking
 				throw new NotSupportedException("Value must be DateTime type for date masking");
 
 			// The value goes through a culture-dependent string round trip.
-			var dtMasked = DateTime.TryParse(Convert.ToString(value), out var stringValue)
-				? stringValue.ToShortDateString()
+			var dtMasked = DateTime.TryParse(Convert.ToString(value), out var date)
+				? date.ToShortDateString()
 				: null;
 
 			if (string.IsNullOrWhiteSpace(dtMasked))

@@ -112,7 +112,7 @@ public class RequiredValidator : RuleValidator<RequiredValidator, Required>
     /// Returns true when the value parses as a non-zero decimal; zero or unparsable text gives
     /// false.
     /// </summary>
-    private static bool IsNumericValueZero(object valueToValidate)
+    private static bool IsNumericValueNonZero(object valueToValidate)
     {
         if (decimal.TryParse(Convert.ToString(valueToValidate), out var decimalValue))
         {
@@ -137,15 +137,15 @@ public class RequiredValidator : RuleValidator<RequiredValidator, Required>
         }
 
         var typeCode = Type.GetTypeCode(typeToValidate); 
-        if (InNumericType(typeCode))
+        if (IsNumericType(typeCode))
         {
-            return IsNumericValueZero;
+            return IsNumericValueNonZero;
         }
 
         return null;
     }
 
-    private bool InNumericType(TypeCode typeCode)
+    private bool IsNumericType(TypeCode typeCode)
     {
         return typeCode == TypeCode.SByte ||
                typeCode == TypeCode.Byte ||

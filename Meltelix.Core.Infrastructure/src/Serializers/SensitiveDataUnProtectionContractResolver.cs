@@ -130,8 +130,8 @@ public class SensitiveDataUnProtectionContractResolver : DefaultContractResolver
       {
          var backingFieldName = $"<{targetProperty}>k__BackingField";
 
-         var pInfo = instanceType.GetField(backingFieldName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-         if (pInfo != null)
+         var fieldInfo = instanceType.GetField(backingFieldName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+         if (fieldInfo != null)
          {
             instanceType.SetFieldValue(instance, backingFieldName, decryptedValue);
          }
