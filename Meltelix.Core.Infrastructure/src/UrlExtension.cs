@@ -14,8 +14,8 @@ namespace Meltelix.Core.Infrastructure
             if (astrUrl != null)
             {
                 var lobjHttpWebReq = (HttpWebRequest)HttpWebRequest.Create(astrUrl);
-                var lobjHttpWebRes = (HttpWebResponse)lobjHttpWebReq.GetResponse();
-                var lobjStream = lobjHttpWebRes.GetResponseStream();
+                using var lobjHttpWebRes = (HttpWebResponse)lobjHttpWebReq.GetResponse();
+                using var lobjStream = lobjHttpWebRes.GetResponseStream();
                 var lobjMemoryStream = new MemoryStream();
                 lobjStream.CopyTo(lobjMemoryStream);
                 // CopyTo leaves the position at the end, so rewind to let callers read from the

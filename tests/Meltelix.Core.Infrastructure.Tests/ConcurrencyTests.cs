@@ -75,6 +75,7 @@ public class ConcurrencyTests
         Assert.Equal(new[] { "a1", "b2" }, seen.OrderBy(s => s));
         Assert.Throws<InvalidOperationException>(() => new MemoryQueue(name, (Action)(() => { })));
         Assert.Same(queue, MemoryQueue.CreateQueueIfNotExist(name, (Action)(() => { })));
+        new MemoryQueue(Guid.NewGuid().ToString(), (Action)(() => { }), 16).Dispose();
     }
 
     [Fact]

@@ -154,9 +154,16 @@ namespace Meltelix.Core.Infrastructure.Queue
             {
                 _disposed = true;
                 // Cancel first so workers leave their loops, then WaitAll lets in-flight items
-                // finish before the token source is disposed.
+                // finish before the token source is disposed. A worker that had not started yet
+                // ends as canceled.
                 _cancellationTokenSource.Cancel();
-                Task.WaitAll(_threads.ToArray());
+                try
+                {
+                    Task.WaitAll(_threads.ToArray());
+                }
+                catch (AggregateException ex) when (ex.InnerExceptions.All(e => e is OperationCanceledException))
+                {
+                }
                 _cancellationTokenSource.Dispose();
                 _threads.Clear();
                 // Unregistering frees the name for a new queue.
