@@ -18,9 +18,7 @@ namespace Meltelix.Core.Infrastructure
                 if (!typeof(T).IsSerializable) return null;
                 if (source == null) return null;
 
-                var strResult = source.ToText();
-
-                return Encoding.UTF8.GetBytes(strResult);
+                return Encoding.UTF8.GetBytes(source.ToText());
             }
             catch (Exception)
             {

@@ -66,11 +66,11 @@ public static class TimeSpanExtensions
     {
         var hour = totalMinutes / 60;
         var minutes = (totalMinutes % 60d).ToRound();
-        var formatedMinutes = minutes.ToString().PadLeft(2, '0');
+        var formattedMinutes = minutes.ToString().PadLeft(2, '0');
 
         // Parsed with the current culture, so where the decimal separator is a comma the text may
         // not parse and 0 is returned.
-        double.TryParse($"{hour}.{formatedMinutes}", out var value);
+        double.TryParse($"{hour}.{formattedMinutes}", out var value);
         return value;
     }
 

@@ -9,19 +9,19 @@ namespace Meltelix.Core.Infrastructure
         /// Downloads the whole response body into memory. A null address returns null instead of
         /// throwing.
         /// </summary>
-        public static MemoryStream ToMemoryStream(this string astrUrl)
+        public static MemoryStream ToMemoryStream(this string url)
         {
-            if (astrUrl != null)
+            if (url != null)
             {
-                var lobjHttpWebReq = (HttpWebRequest)HttpWebRequest.Create(astrUrl);
-                using var lobjHttpWebRes = (HttpWebResponse)lobjHttpWebReq.GetResponse();
-                using var lobjStream = lobjHttpWebRes.GetResponseStream();
-                var lobjMemoryStream = new MemoryStream();
-                lobjStream.CopyTo(lobjMemoryStream);
+                var request = (HttpWebRequest)HttpWebRequest.Create(url);
+                using var response = (HttpWebResponse)request.GetResponse();
+                using var stream = response.GetResponseStream();
+                var memoryStream = new MemoryStream();
+                stream.CopyTo(memoryStream);
                 // CopyTo leaves the position at the end, so rewind to let callers read from the
                 // first byte.
-                lobjMemoryStream.Seek(0, SeekOrigin.Begin);
-                return lobjMemoryStream;
+                memoryStream.Seek(0, SeekOrigin.Begin);
+                return memoryStream;
             }
             return null;
         }

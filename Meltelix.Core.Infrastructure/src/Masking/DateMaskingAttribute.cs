@@ -18,14 +18,14 @@ namespace Meltelix.Core.Infrastructure.Masking
 				throw new NotSupportedException("Value must be DateTime type for date masking");
 
 			// The value goes through a culture-dependent string round trip.
-			var dtMasked = DateTime.TryParse(Convert.ToString(value), out var date)
+			var dateText = DateTime.TryParse(Convert.ToString(value), out var date)
 				? date.ToShortDateString()
 				: null;
 
-			if (string.IsNullOrWhiteSpace(dtMasked))
-				return dtMasked;
+			if (string.IsNullOrWhiteSpace(dateText))
+				return dateText;
 
-			return Mask(dtMasked, 0);
+			return Mask(dateText, 0);
 		}
 	}
 }

@@ -26,25 +26,25 @@ public class DynamicTypeConverter : JsonConverter
     {
         // The first property's value is read as a type name such as "A.B.OrderCreated, Asm", and
         // only "OrderCreated" is kept. An object with no properties fails here.
-        var iClassName = GetClassNameFromMessageStream(jObject.First.First.ToString());
+        var className = GetClassNameFromMessageStream(jObject.First.First.ToString());
         // Searches the requested type's assembly first, then all types if nothing assignable was
         // found there.
-        var impType = Utility.FindTypeByName(iClassName, new[] { objectType.Assembly.GetName().Name });
-        if (impType == null || !objectType.IsAssignableFrom(impType))
+        var implementationType = Utility.FindTypeByName(className, new[] { objectType.Assembly.GetName().Name });
+        if (implementationType == null || !objectType.IsAssignableFrom(implementationType))
         {
-            impType = Utility.FindTypeByName(iClassName);
+            implementationType = Utility.FindTypeByName(className);
         }
-        if (impType == null)
+        if (implementationType == null)
         {
             return null;
         }
         // Needs an assignable, non-abstract, non-simple class with a public parameterless
         // constructor; anything else is logged and yields null.
-        if (objectType.IsAssignableFrom(impType) && !impType.IsSimpleType() && impType.GetConstructor(Type.EmptyTypes) != null && impType.IsAbstract == false)
+        if (objectType.IsAssignableFrom(implementationType) && !implementationType.IsSimpleType() && implementationType.GetConstructor(Type.EmptyTypes) != null && implementationType.IsAbstract == false)
         {
-            return Activator.CreateInstance(impType);
+            return Activator.CreateInstance(implementationType);
         }
-        _logger.LogCritical($"Could not create instance of {iClassName}, when deserializing message came from azure");
+        _logger.LogCritical($"Could not create instance of {className}, when deserializing message came from azure");
         return null;
     }
 

@@ -53,21 +53,21 @@ public class SensitiveDataProtectionContractResolver : DefaultContractResolver
                }
             }
 
-            var sValue = Convert.ToString(value);
+            var stringValue = Convert.ToString(value);
 
-            if (string.IsNullOrWhiteSpace(sValue)) return true;
+            if (string.IsNullOrWhiteSpace(stringValue)) return true;
 
             var attribute = jsonProperty.AttributeProvider.GetAttributes(typeof(SensitiveAttribute), true)[0];
-            var attType = attribute.GetType();
-            var targetProperty = attType.GetFieldValue<string>(attribute, "_targetProperty");
+            var attributeType = attribute.GetType();
+            var targetProperty = attributeType.GetFieldValue<string>(attribute, "_targetProperty");
                if (!string.IsNullOrWhiteSpace(targetProperty))
             {
-               SetPropertyValue(targetProperty, instance, sValue.SimpleEncryptWithPassword(_key));
+               SetPropertyValue(targetProperty, instance, stringValue.SimpleEncryptWithPassword(_key));
                return false;
             }
             else
             {
-               SetPropertyValue(propInfo.Name, instance, sValue.SimpleEncryptWithPassword(_key));
+               SetPropertyValue(propInfo.Name, instance, stringValue.SimpleEncryptWithPassword(_key));
                return true;
             }
          };

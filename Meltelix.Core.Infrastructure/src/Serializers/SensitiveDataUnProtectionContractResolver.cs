@@ -61,8 +61,8 @@ public class SensitiveDataUnProtectionContractResolver : DefaultContractResolver
          jsonProperty.ShouldSerialize = instance =>
          {
             var attribute = jsonProperty.AttributeProvider.GetAttributes(typeof(SensitiveAttribute), true)[0];
-            var attType = attribute.GetType();
-            var targetProperty = attType.GetFieldValue<string>(attribute, "_targetProperty");
+            var attributeType = attribute.GetType();
+            var targetProperty = attributeType.GetFieldValue<string>(attribute, "_targetProperty");
             string encryptedValue = null;
 
             if (!string.IsNullOrWhiteSpace(targetProperty))
