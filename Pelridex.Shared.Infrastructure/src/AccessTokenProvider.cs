@@ -69,7 +69,7 @@ public sealed partial class AccessTokenProvider : IAccessTokenProvider
 
         _hostConnection = new HostConnection(
             RetryCount,
-            TimeSpan.FromSeconds(value: TenantApiInsecurePathConstants.CircuitBreakerRetryDelaySeconds));
+            TimeSpan.FromSeconds(TenantApiInsecurePathConstants.CircuitBreakerRetryDelaySeconds));
 
         _lock = new SemaphoreSlim(1, 1);
         _expiresAt = DateTimeOffset.MinValue;

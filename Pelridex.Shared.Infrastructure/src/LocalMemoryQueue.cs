@@ -107,9 +107,9 @@ namespace Pelridex.Shared.Infrastructure
             }
         }
 
-        private async Task ProcessQueueRunner(CancellationToken ctSource)
+        private async Task ProcessQueueRunner(CancellationToken cancellationToken)
         {
-            while (!ctSource.IsCancellationRequested)
+            while (!cancellationToken.IsCancellationRequested)
             {
                 // Each worker takes at most one item per pass and then waits 100 ms, so one worker
                 // handles at most about ten items a second. An item whose processor throws is logged
@@ -129,7 +129,7 @@ namespace Pelridex.Shared.Infrastructure
                     }
                 }
                 // Cancellation during this delay ends the worker task as canceled.
-                await Task.Delay(100, ctSource).ConfigureAwait(false);
+                await Task.Delay(100, cancellationToken).ConfigureAwait(false);
             }
         }
 

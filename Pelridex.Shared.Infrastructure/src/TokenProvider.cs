@@ -25,7 +25,6 @@ public partial class TokenProvider : ITokenProvider
 	private ILogCommandBus _logCommandBus;
 	private readonly string _controllerName = nameof(LogPublishingService);
 	private readonly ILogger _logger = ApplicationLoggerFactory.CreateLogger<LogPublishingService>();
-	private static string _transportToken;
 	private static DateTime _transportTokenExpiryAt;
 	private static string _authenticationSecretCode;
 	private static string _applicationActiveSecret;

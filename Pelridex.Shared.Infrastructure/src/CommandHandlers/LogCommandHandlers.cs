@@ -13,9 +13,8 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
 {
     private readonly IDbContextFactory<LoggerDbContext> _dbContextFactory;
     private static string _version;
-    private static int _versionMajorInt;
+    private static int _versionNumber;
     private readonly ILogger _logger = ApplicationLoggerFactory.CreateLogger<LogCommandHandlers>();
-    private readonly LocalMemoryQueue _queue;
 
     public LogCommandHandlers(IDbContextFactory<LoggerDbContext> dbContextFactory)
     {
@@ -36,7 +35,7 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
                 // Packs the version into one integer: major*1,000,000 + minor*10,000 + build, so
                 // 8.2.15 gives 8020015. Minor must stay below 100 and build below 10,000, or
                 // distinct versions collide.
-                _versionMajorInt = (versionInfo.FileMajorPart * 1000000) + (versionInfo.FileMinorPart * 10000) + versionInfo.FileBuildPart;
+                _versionNumber = (versionInfo.FileMajorPart * 1000000) + (versionInfo.FileMinorPart * 10000) + versionInfo.FileBuildPart;
             }
         }
     }
@@ -53,7 +52,7 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
             {
                 Context = command.Context,
                 LogLevel = (int)command.LogLevel,
-                Log = $"{_versionMajorInt}-{command.Context}-{command.Message}",
+                Log = $"{_versionNumber}-{command.Context}-{command.Message}",
                 StartedAt = command.At,
                 LastOccurredAt = DateTime.UtcNow
             };
@@ -93,7 +92,7 @@ public class LogCommandHandlers : ICommandHandler<AddLogCommand>
             var insert = new TroubleshootEntity()
             {
                 Context = command.Context,
-                Log = $"{_versionMajorInt}-{command.Context}-{command.Message}",
+                Log = $"{_versionNumber}-{command.Context}-{command.Message}",
                 StartedAt = command.At,
                 LastOccurredAt = DateTime.UtcNow,
                 InsertedAt = DateTime.UtcNow

@@ -198,7 +198,7 @@ public class LogPublishingService : BackgroundService, ICommandHandler<PublishLo
         }
     }
 
-    public async Task<(bool success, bool removeFromPublish)> Publish(LogsEntity inputModel, CancellationToken ct)
+    public async Task<(bool success, bool removeFromPublish)> Publish(LogsEntity log, CancellationToken ct)
     {
         var success = false;
         var removeFromPublish = false;
@@ -210,22 +210,22 @@ public class LogPublishingService : BackgroundService, ICommandHandler<PublishLo
             // The wire model stamps machine, user, IP address and tenant when it is built.
             var data = new LogInputModel
             {
-                LogLevel = inputModel.LogLevel,
-                Log = inputModel.Log,
-                Context = inputModel.Context,
-                HashKey = inputModel.HashKey,
-                Count = inputModel.Count,
-                StartedAt = inputModel.StartedAt,
-                LastOccurredAt = inputModel.LastOccurredAt,
-                LastPublishedAt = inputModel.LastPublishedAt,
-                NumberOfTimesPublished = inputModel.NumberOfTimesPublished
+                LogLevel = log.LogLevel,
+                Log = log.Log,
+                Context = log.Context,
+                HashKey = log.HashKey,
+                Count = log.Count,
+                StartedAt = log.StartedAt,
+                LastOccurredAt = log.LastOccurredAt,
+                LastPublishedAt = log.LastPublishedAt,
+                NumberOfTimesPublished = log.NumberOfTimesPublished
             };
 
             // The model's property names become the JSON keys, so renaming a member changes the
             // payload.
-            var jsondata = JsonConvert.SerializeObject(data);
+            var jsonData = JsonConvert.SerializeObject(data);
 
-            var errorMessage = new ExceptionNotificationMessage(jsondata);
+            var errorMessage = new ExceptionNotificationMessage(jsonData);
 
             _logCommandBus.Publish(errorMessage);
 

@@ -6,7 +6,7 @@ namespace Pelridex.Shared.Infrastructure.RepositoryServices;
 public interface ILogCommandBus
 {
     /// <summary>
-    /// This is the only way log entries go out, as AddLogCommand objects.
+    /// Stores a log entry, given as an AddLogCommand.
     /// </summary>
     Task AddLogCommandAsync(AddLogCommand command);
 
