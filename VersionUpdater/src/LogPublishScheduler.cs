@@ -6,7 +6,7 @@ using Pelridex.Shared.Infrastructure.RepositoryServices;
 class LogPublishScheduler
 {
     private readonly ICommandBus _commandBus;
-    private System.Threading.Timer? _sendHeartbeat;
+    private System.Threading.Timer? _heartbeatTimer;
     private TimeSpan _heartbeatInterval;
     public LogPublishScheduler(ICommandBus commandBus)
     {
@@ -16,7 +16,7 @@ class LogPublishScheduler
 
     private void SetupHeartBeat()
     {
-        _sendHeartbeat = new System.Threading.Timer(async (state) =>
+        _heartbeatTimer = new System.Threading.Timer(async (state) =>
         {
             try
             {
@@ -29,12 +29,12 @@ class LogPublishScheduler
             {
                 // Each tick resets the timer to fire ten seconds later, then every 9.9 seconds, so
                 // the five-second first delay applies only once.
-                _sendHeartbeat.Change(TimeSpan.FromSeconds(10), _heartbeatInterval);
+                _heartbeatTimer.Change(TimeSpan.FromSeconds(10), _heartbeatInterval);
             }
         });
         // The interval must be set before starting the timer, because the callback reads it.
         _heartbeatInterval = TimeSpan.FromMilliseconds(9900);
-        _sendHeartbeat.Change(TimeSpan.FromSeconds(5), _heartbeatInterval);
+        _heartbeatTimer.Change(TimeSpan.FromSeconds(5), _heartbeatInterval);
     }
 
 }

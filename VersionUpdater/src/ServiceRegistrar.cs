@@ -42,9 +42,8 @@ internal class ServiceRegistrar
         services.AddScoped<ScopedService>()
             .AddScoped<SessionTaskScheduler>();
 
-        // The client is resolved by this exact name through IHttpClientFactory, so renaming it
-        // here breaks every lookup that uses the old string.
-        services.AddHttpClient("HttpClientWithSSLUntrusted", client =>
+        // The client is resolved by this name through IHttpClientFactory.
+        services.AddHttpClient(Constants.HttpClientNames.TransTokenProviderBackchannelClient, client =>
             {
                 // Caps the whole request, while ConnectTimeout below bounds only the connect step
                 // at five seconds.

@@ -84,19 +84,19 @@ internal class SessionTaskScheduler
 
     internal static bool CheckPelridexProcessUsers()
     {
-        var runningProcess = Process.GetProcessesByName(GlobalData.PelridexProcessName);
-        var lstProcessUser = new List<string>();
-        if (runningProcess.Length == 0)
+        var runningProcesses = Process.GetProcessesByName(GlobalData.PelridexProcessName);
+        var processUsers = new List<string>();
+        if (runningProcesses.Length == 0)
         {
             ApplicationLoggerFactory.CreateLogger("TaskScheduleWorker").LogTroubleshoot($"This is not ran in context of {GlobalData.CurrentUser.UserName}", null, null, null, false);
         }
         else
         {
-            for (var i = 0; i < runningProcess.Length; i++)
+            for (var i = 0; i < runningProcesses.Length; i++)
             {
                 try
                 {
-                    lstProcessUser.Add(ProcessInfoProvider.GetUsername(runningProcess[i].SessionId, false));
+                    processUsers.Add(ProcessInfoProvider.GetUsername(runningProcesses[i].SessionId, false));
                 }
                 catch (Exception) { }
             }
@@ -104,13 +104,13 @@ internal class SessionTaskScheduler
 
         // Returns false when no process was found or no process owner could be read, because the
         // list is then empty.
-        if (!lstProcessUser.Any(x => x == GlobalData.CurrentUser.UserName))
+        if (!processUsers.Any(x => x == GlobalData.CurrentUser.UserName))
         {
             return false;
         }
 
         var index = 0;
-        foreach (var processUser in lstProcessUser)
+        foreach (var processUser in processUsers)
         {
             index++;
             ApplicationLoggerFactory.CreateLogger("TaskScheduleWorker").LogTroubleshoot($"Index: {index}, Context: {processUser} when processing {GlobalData.CurrentUser.UserName}", null, null, null, false);
@@ -120,7 +120,7 @@ internal class SessionTaskScheduler
 
     private void StartSessionTimer()
     {
-        var interval = TimeSpan.FromMilliseconds(Timeout.Infinite);
+        var interval = Timeout.InfiniteTimeSpan;
         System.Threading.Timer timer = null;
         // The timer is created with no due time and an infinite period, so it never fires until
         // Change is called; each tick re-arms it once, so ticks cannot overlap.
