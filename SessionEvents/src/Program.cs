@@ -45,10 +45,10 @@ static class Program
             string? installId = null;
             try { InstallId.TryGet(out installId); } catch { }
 
-            var ts = when.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz");
+            var timestamp = when.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz");
             var line = installId is { Length: > 0 }
-                ? $"{CapitalizeFirst(eventName)}|{target}|{ts}|{installId}{Environment.NewLine}"
-                : $"{CapitalizeFirst(eventName)}|{target}|{ts}{Environment.NewLine}";
+                ? $"{CapitalizeFirst(eventName)}|{target}|{timestamp}|{installId}{Environment.NewLine}"
+                : $"{CapitalizeFirst(eventName)}|{target}|{timestamp}{Environment.NewLine}";
 
             var utf8NoBom = new UTF8Encoding(false);
 
